@@ -1,0 +1,11 @@
+namespace MeldeTix.UI.Controls;
+
+/// <summary>
+/// Presentation contract for a login attempt.
+/// </summary>
+public record LoginResult(
+    bool Success,
+    string Username,
+    string Password,
+    bool RememberMe,
+    bool Cancelled);

@@ -1,0 +1,35 @@
+using Avalonia.Controls;
+using MeldeTix.UI.Core;
+
+namespace MeldeTix.UI.Controls;
+
+public partial class CompanySetupView : UserControl
+{
+	public CompanySetupView() : this(new CompanyProfile()) { }
+
+	public CompanySetupView(CompanyProfile draft)
+	{
+		_draft = draft;
+		InitializeComponent();
+		Fields.Load(draft);
+		YourLogo.LoadYourLogo(YourProfile.LogoPath);
+		YourLogo.Changed += OnYourLogoChanged;
+	}
+
+	public CompanyProfile Draft => _draft;
+
+	public void Save()
+	{
+		var path = YourLogo.YourLogoChoice;
+		if (path is not null) YourProfile.SetLogo(path.Length == 0 ? null : path);
+		if (Fields.HasContent) CompanyService.Commit(_draft);
+	}
+
+	private void OnYourLogoChanged()
+	{
+		var have = YourLogo.Current is not null;
+		var there = _draft.Style.ExtraLogos.Exists(l => l.Source == "you");
+		if (have && !there) _draft.Style.ExtraLogos.Add(new DocumentLogo { Source = "you" });
+		else if (!have && there) _draft.Style.ExtraLogos.RemoveAll(l => l.Source == "you");
+	}
+}

@@ -1,0 +1,5 @@
+namespace MeldeTix.UI.Controls;
+
+public sealed class SheetService
+{
+}
