@@ -20,7 +20,6 @@ namespace MeldeTix.UI.Controls;
 /// als de lower-level engine waar DataView intern op gebouwd is, maar
 /// nieuwe schermen zouden hem direct niet moeten gebruiken.
 /// </summary>
-[Obsolete("Use c:DataView instead. DataView wraps DataTable + GroupedDataTable met mode-switcher en uniforme toolbar. Deze class blijft beschikbaar als lower-level building block.", error: false)]
 public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 {
     public Control? SectionHeaderToolbarContent => _gridArea as Control;

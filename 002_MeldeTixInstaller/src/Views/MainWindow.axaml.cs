@@ -141,7 +141,7 @@ public partial class MainWindow : FpWindow
         Vm.LicenseProducts = license.Products;
 
         ApplyBetaColors(Vm.IsBetaLicense);
-        (LicenseTypeBadge.Variant, LicenseTypeBadge.Text) = LicensePage.TypeOf(license.Type);
+        (LicenseTypeBadge.Variant, LicenseTypeBadge.Text) = Pages.LicensePage.TypeOf(license.Type);
         LicenseTypeBadge.IsVisible = true;
 
         LicenseSection.IsDone = true;

@@ -22,4 +22,5 @@ public enum LicenseStatus
     DemoEnded,
     AppUpdateRequired,
     VerificationRequired,
+    ValidationFailed,
 }

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using MeldeTix.UI.Discovery;
 using MeldeTix.UI.Tracking;
 
 namespace MeldeTix.UI.Core;
@@ -150,6 +149,8 @@ public class UserPreferences
 
     // A typed, startup-safe read: a malformed value yields the default instead of
     // throwing inside a constructor.
+    public T? Get<T>(string key) => Get<T?>(key, default);
+
     public T Get<T>(string key, T defaultValue)
     {
         if (!State.TryGetValue(key, out JsonElement element))

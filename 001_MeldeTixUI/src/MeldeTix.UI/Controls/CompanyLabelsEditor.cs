@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Avalonia.Media;
 using MeldeTix.UI.Core;
-using MeldeTix.UI.Interop;
 
 namespace MeldeTix.UI.Controls;
 
@@ -109,7 +108,7 @@ public sealed class CompanyLegendRowItem : CompanyLabelsRowBase
         new CompanyLayoutOption<LabelFieldSize>(LabelFieldSize.Small, "Small"),
     };
     public static IReadOnlyList<CompanyLayoutOption<string>> SeparatorOptions { get; } =
-        LabelSeparators.All.Select(s => new CompanyLayoutOption<string>(s.Char, s.Name)).ToList();
+        LabelSeparators.All.Select(s => new CompanyLayoutOption<string>(s.Value, s.Display)).ToList();
 
     public IReadOnlyList<CompanyLayoutOption<LabelFieldSize>> Sizes => SizeOptions;
     public IReadOnlyList<CompanyLayoutOption<string>> Separators => SeparatorOptions;

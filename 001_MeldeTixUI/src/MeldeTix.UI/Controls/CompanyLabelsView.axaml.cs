@@ -457,7 +457,7 @@ public partial class CompanyLabelsView : UserControl
         {
             var text = string.Join(part.Row.Separator, part.Row.Fields.Select(SampleOf));
             lines.Add(new CompanyLegendPreviewLine(part, text,
-                part.Row.Size, first: lines.Count == 0, part.TextBrush, part.FillBrush,
+                part.Row.Size, IsBold: lines.Count == 0, part.TextBrush, part.FillBrush,
                 ReferenceEquals(part, _part) ? highlight : (IBrush)Brushes.Transparent));
         }
 
@@ -474,9 +474,9 @@ public partial class CompanyLabelsView : UserControl
         [FixtureFields.Address]         = "243",
         [FixtureFields.UniverseAddress] = FixtureFields.FormatUniverseAddress(2, 243),
         [FixtureFields.Footprint]       = "34",
-        [FixtureFields.PositionName]   = "T1",
+        [FixtureFields.Position]   = "T1",
         [FixtureFields.Purpose]         = "Key",
-        [FixtureFields.CircuitName]     = "P1",
+        [FixtureFields.Circuit]     = "P1",
         [FixtureFields.CircuitNumber]   = "3",
         [FixtureFields.Wattage]         = "1200 W",
         [FixtureFields.Amperage]        = "5.2 A",

@@ -24,7 +24,6 @@ namespace MeldeTix.UI.Controls;
 /// <c>DataView</c> (lijst+groeperen) om een nieuwe tabel zonder ongewenste
 /// toolbar te leveren.
 /// </summary>
-[Obsolete("Use c:DataView instead. DataView wraps DataTable + GroupedDataTable met mode-switcher en uniforme toolbar. Deze class blijft beschikbaar als lower-level building block.")]
 public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider {
     protected override void OnApplyTemplate(TemplateAppliedEventArgs e) {
         base.OnApplyTemplate(e);

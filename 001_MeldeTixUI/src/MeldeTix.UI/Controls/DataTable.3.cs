@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MeldeTix.UI.Core;
 using MeldeTix.UI.Interactions;
-using MeldeTix.UI.Resources;
 using MeldeTix.UI.Tracking;
 using System;
 using System.Collections;
@@ -23,7 +22,6 @@ using System.Reflection;
 
 namespace MeldeTix.UI.Controls;
 
-[Obsolete("Use c:DataView instead. DataView wraps DataTable + GroupedDataTable met mode-switcher en uniforme toolbar. Deze class blijft beschikbaar als lower-level building block.", false)]
 public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 {
     private void HookRowProperty(DataGridRow row, string path, Action<DataGridRow, object, string> apply)

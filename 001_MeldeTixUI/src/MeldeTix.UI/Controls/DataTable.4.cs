@@ -25,9 +25,6 @@ namespace MeldeTix.UI.Controls;
 /// <summary>
 /// Advanced data table.
 /// </summary>
-[Obsolete("Use c:DataView instead. " +
-          "DataView wraps DataTable + GroupedDataTable met mode-switcher en uniforme toolbar. " +
-          "Deze class blijft beschikbaar als lower-level building block.", false)]
 public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 {
     #region Search Timer

@@ -22,7 +22,6 @@ namespace MeldeTix.UI.Controls;
 /// DataGrid control with search in header.
 /// Bindable properties mirror the DataGrid interface for easy swapping.
 /// </summary>
-[Obsolete("Use c:DataView instead. DataView wraps DataTable + GroupedDataTable met mode-switcher en uniforme toolbar. Deze class blijft beschikbaar als lower-level building block.")]
 public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 {
     public virtual void PopulateColumnToggleMenu(Panel? targetContent = null)

@@ -15,7 +15,6 @@ namespace MeldeTix.UI.Controls;
 /// DataView combineert DataTable + GroupedDataTable met een mode-switcher
 /// en een uniforme toolbar.
 /// </summary>
-[Obsolete("Use c:DataView instead. DataView wraps DataTable + GroupedDataTable met mode-switcher en uniforme toolbar. Deze class blijft beschikbaar als lower-level building block.", false)]
 public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 {
     private void ReapplyLockedWidths()

@@ -552,7 +552,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         _externalColumnsButton.Content = contentPanel;
 
         _externalColumnsPopup = CreateToolbarPopup(_externalColumnsButton, out var columnsContent);
-        _externalColumnsContent = columnsContent;
+        _externalColumnsContent = (StackPanel)columnsContent;
 
         // Chevron rotation follows the popup's open state.
         PopupToggle.Attach(_externalColumnsButton, _externalColumnsPopup, isOpen =>

@@ -5,9 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using MeldeTix.UI.Commands;
 using MeldeTix.UI.Theme;
-using MeldeTix.UI.Views;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -309,7 +307,7 @@ public sealed class DialogService
     /// <summary>
     /// Closes ALL open dialogs.
     /// </summary>
-    public void CloseAll() => _dialogStack.CloseAll();
+    public void CloseAll() => _dialogStack.CloseAll(true);
 
     /// <summary>
     /// Closes the top-most dialog.

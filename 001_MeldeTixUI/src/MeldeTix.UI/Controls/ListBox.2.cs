@@ -18,7 +18,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Collections.Specialized;
 using System.Collections.Concurrent;
-using MeldeTix.UI.Svg;
 using Avalonia.Controls.Primitives;
 
 namespace MeldeTix.UI.Controls;

@@ -19,7 +19,7 @@ public static class SettingsStatusMark
 
     public static Control Done()
     {
-        var path = new Path
+        var path = new Avalonia.Controls.Shapes.Path
         {
             Data = AvaloniaText.Parse(CheckGeometry),
             Stretch = Stretch.Uniform,
@@ -39,7 +39,7 @@ public static class SettingsStatusMark
     public static Control Problem(bool error)
     {
         string colour = error ? "ErrorColor" : "WarningColor";
-        var bang = new Path
+        var bang = new Avalonia.Controls.Shapes.Path
         {
             Data = AvaloniaText.Parse(ExclamationGeometry),
             Stretch = Stretch.None,

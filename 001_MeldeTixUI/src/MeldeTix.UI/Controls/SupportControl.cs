@@ -31,15 +31,4 @@ public partial class SupportControl : UserControl
         }
     }
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.10.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        ShortcutBadge = this.FindNameScope()?.Find<Badge>("ShortcutBadge");
-    }
-
 }

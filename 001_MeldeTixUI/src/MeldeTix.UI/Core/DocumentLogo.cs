@@ -24,6 +24,9 @@ public enum DocumentLogoPlacement
 
     /// <summary>The page's top-right corner mark, above the properties table.</summary>
     TopRight,
+
+    /// <summary>Next to the company logo in the title block.</summary>
+    BesideCompanyLogo,
 }
 
 /// <summary>

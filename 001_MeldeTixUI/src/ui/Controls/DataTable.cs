@@ -18,7 +18,6 @@ namespace MeldeTix.UI.Controls;
 /// DataTable component with optional checkbox column.
 /// Based on Avalonia DataGrid.
 /// </summary>
-[Obsolete("Use c:DataView instead. DataView wraps DataTable + GroupedDataTable met mode-switcher en uniforme toolbar. Deze class blijft beschikbaar als lower-level building block.")]
 public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 {
     // Space-priority auto-hide: when the star columns don't fit, columns are

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
 using MeldeTix.Installer.Services;
-using MeldeTix.Licensing.Models;
 using MeldeTix.UI.Controls;
 
 namespace MeldeTix.Installer.Views.Pages;

@@ -329,7 +329,7 @@ public partial class LicenseSettingsControl : UserControl
 
         try
         {
-            RemoveLicenseResult result = await LicenseService.Instance.RemoveLicenseAsync();
+            LicenseService.RemoveLicenseResult result = await LicenseService.Instance.RemoveLicenseAsync();
             if (!result.ReleasedOnServer)
             {
                 MeldeTixApp.ToastManager!.CreateToast("Device not released on the server")

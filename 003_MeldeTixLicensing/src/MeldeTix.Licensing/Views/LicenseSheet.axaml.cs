@@ -159,7 +159,7 @@ public partial class LicenseSheet : UserControl
 
 		try
 		{
-			var result = await LicenseService.Instance.ValidateAsync(code, forceRefresh: true);
+			var result = await LicenseService.Instance.ValidateAsync(code, @explicit: true);
 
 			delayCts.Cancel();
 			LoadingAlert.IsVisible = false;

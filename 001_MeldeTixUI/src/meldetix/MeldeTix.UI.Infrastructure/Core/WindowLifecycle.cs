@@ -158,8 +158,8 @@ public static class WindowLifecycle
             {
                 // Three-way: the old OK/Cancel made "no" and "cancel" identical.
                 SaveChangesResult answer = await DialogService.Instance.SaveChangesAsync(
-                    header: "Save changes before closing?",
-                    content: "You have unsaved changes. Save them before the app closes?",
+                    title: "Save changes before closing?",
+                    message: "You have unsaved changes. Save them before the app closes?",
                     saveText: "Save",
                     discardText: "Don't Save",
                     cancelText: "Cancel");
@@ -178,8 +178,8 @@ public static class WindowLifecycle
                 if (prefs.ConfirmExit && request == null)
                 {
                     if (!await DialogService.Instance.ConfirmDestructiveAsync(
-                            header: "Quit application?",
-                            content: "Are you sure you want to close the application?",
+                            title: "Quit application?",
+                            message: "Are you sure you want to close the application?",
                             confirmText: "Quit",
                             cancelText: "Cancel"))
                         return;

@@ -1,5 +1,5 @@
 namespace MeldeTix.UI.Controls;
 
-public sealed class SheetService
+public sealed partial class SheetService
 {
 }

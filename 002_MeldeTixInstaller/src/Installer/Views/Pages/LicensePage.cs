@@ -99,7 +99,7 @@ public partial class LicensePage : UserControl
         LicenseResult? result = null;
         try
         {
-            result = await service.ValidateAsync(key, activating: false);
+            result = await service.ValidateAsync(key, @explicit: false);
         }
         finally
         {
@@ -244,11 +244,11 @@ public partial class LicensePage : UserControl
         ControlAssist.SetShowProgress(ActivateButton, true);
         try
         {
-            var result = await LicenseService.Instance.ValidateAsync(code, activating: true);
+            var result = await LicenseService.Instance.ValidateAsync(code, @explicit: true);
             if (result is { HasLicense: true, License: { } license })
             {
                 OtpInput.Clear();
-                Activated?.Invoke(this, new LicenseActivatedEventArgs(license, WasActivation: true));
+                Activated?.Invoke(this, new LicenseActivatedEventArgs(license, activatedNow: true));
             }
             else
             {

@@ -114,7 +114,7 @@ public class NoState : TemplatedControl
 
         if (ButtonIcon is null)
         {
-            _actionButton.ClearValue(Theme.ControlAssist.IconProperty);
+            _actionButton.ClearValue(global::MeldeTix.UI.Theme.ControlAssist.IconProperty);
             return;
         }
 
@@ -123,7 +123,7 @@ public class NoState : TemplatedControl
             Data = ButtonIcon
         };
         iconPath.Classes.Add(ButtonIconFilled ? "IconFilled" : "Icon");
-        Theme.ControlAssist.SetIcon(_actionButton, iconPath);
+        global::MeldeTix.UI.Theme.ControlAssist.SetIcon(_actionButton, iconPath);
     }
 
     private void OnActionButtonClick(object? sender, RoutedEventArgs e)
@@ -136,5 +136,6 @@ public enum NoStateSize
 {
     Small,
     Medium,
-    Large
+    Large,
+    Inline
 }
