@@ -535,7 +535,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
                 : IsStar(c) ? StarMinWidth(c)
                 : NaturalWidth(c);
         }
-        var target = new Dictionary<DataGridColumn, double>(want);
+        var target = _autoTarget = new Dictionary<DataGridColumn, double>(want);
         double remaining = available - want.Values.Sum();
 
         var growable = visible.Where(c => IsGrowable(c)).ToList();

@@ -76,7 +76,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         }
     }
 
-    private static double MeasureWidestText(IEnumerable<string> texts, TextBlock probe)
+    private static double MeasureTexts(IEnumerable<string> texts, TextBlock probe)
     {
         double widest = 0;
         foreach (var text in texts)
