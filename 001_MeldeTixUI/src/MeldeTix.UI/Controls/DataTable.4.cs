@@ -513,7 +513,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         var visible = _columns.Where(c => c.IsVisible).ToList();
         if (visible.Count == 0) return;
 
-        available -= _dataGrid.Columns.Where(c => c.ActualWidth > DraggedMinWidth).Sum(c =>
+        available -= _dataGrid.Columns.Where(c => !visible.Contains(c) && c.ActualWidth > DraggedMinWidth).Sum(c =>
             Math.Max(c.ActualWidth, c.Width.IsAbsolute ? c.Width.Value : 0));
         if (available <= 0)
         {
