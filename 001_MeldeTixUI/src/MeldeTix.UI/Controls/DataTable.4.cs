@@ -293,7 +293,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 
         _dataGrid.ItemsSource = view;
         // Re-sync filtered source na sort-swap, anders reset latere ApplyFilter() naar ruwe ItemsSource.
-        _filteredItemsSource = view;
+        _filteredItemsSource = _originalItemsSource = view;
         TrackSortChanges(view);
     }
 
