@@ -425,6 +425,20 @@ public class TableTests
     }
 
     [AvaloniaFact]
+    public void Button_group_joins_its_visible_buttons_and_tags_plain_ones()
+    {
+        var hidden = new Button { IsVisible = false };
+        var primary = new Button { Classes = { "Primary" } };
+        var group = new ButtonGroup { Children = { new Button(), hidden, primary } };
+        Show(group);
+        Assert.Equal(["bg-child", "bg-first", "Outline"], group.Children[0].Classes.Order());
+        Assert.Contains("bg-last", primary.Classes);
+        Assert.DoesNotContain("Outline", primary.Classes);
+        hidden.IsVisible = true;
+        Assert.Contains("bg-middle", hidden.Classes);
+    }
+
+    [AvaloniaFact]
     public void Markdown_subset_renders_headings_paragraphs_lists_and_bold()
     {
         var text = new MarkdownText { Markdown = "# Title\nline one\nline two\n\n- first\n* second **bold**\n## Next" };

@@ -408,6 +408,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         if (stateKey != null && PreferencesService.Preferences.RememberTableLayout)
         {
             PreferencesService.Preferences.Set(stateKey, saved);
+            PreferencesService.Save();
         }
     }
 
