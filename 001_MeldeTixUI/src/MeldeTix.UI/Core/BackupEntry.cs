@@ -11,3 +11,6 @@ public sealed record BackupEntry(
     string By,
     string? SourcePath,
     string? Reason);
+
+/// <summary>What a backup holds.</summary>
+public enum BackupKind { Project, Libraries }

@@ -95,3 +95,6 @@ public sealed class CompanyLabels
         DefaultLegendId = DefaultLegendId
     };
 }
+
+/// <summary>How a rule tests its field; saved as a number.</summary>
+public enum CompanyLabelRuleOp { Is, Range }

@@ -45,3 +45,12 @@ public sealed class CompanyPrepareRules
         PowerMargin = PowerMargin.Clone()
     };
 }
+
+/// <summary>What a power margin's value counts in; saved as a number.</summary>
+public enum CompanyPowerMarginUnit { Percent, Amps }
+
+/// <summary>What a power margin is kept free on; saved as a number.</summary>
+public enum CompanyPowerMarginScope { PerPhase, PerGroup }
+
+/// <summary>Where left and right are seen from when numbering; saved as a number.</summary>
+public enum CompanyViewDirection { FromFrontOfHouse, AroundCenter }

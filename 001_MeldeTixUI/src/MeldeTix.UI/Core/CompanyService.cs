@@ -370,7 +370,10 @@ public static class CompanyService
     /// </summary>
     public static CompanyProfile Create(string name)
     {
-        CompanyProfile draft = Profiles.FirstOrDefault()?.Clone() ?? new CompanyProfile();
+        // Only the rules: a new company has its own id, date, colour and logos.
+        CompanyProfile draft = Profiles.FirstOrDefault() is { } first
+            ? new CompanyProfile { Style = first.Style.Clone(), Prepare = first.Prepare.Clone(), FieldMap = first.FieldMap.Clone(), Labels = first.Labels.Clone() }
+            : new CompanyProfile();
         draft.Name = name.Trim();
         Commit(draft);
         return Profiles.FirstOrDefault(p => p.Id == draft.Id) ?? draft;

@@ -143,3 +143,12 @@ public sealed class CompanyDocumentStyle
         _ => kind.ToString(),
     };
 }
+
+/// <summary>What a title block field is filled with.</summary>
+public enum TitleBlockFieldKind { ProjectName, DocumentTitle, ProjectText, DrawnBy, Date, Revision, Paper, Company, PreparedBy, FixedText }
+
+/// <summary>The header of a list page.</summary>
+public enum ListHeaderLayout { Full, Compact }
+
+/// <summary>Where a plot's title block sits.</summary>
+public enum PlotTitleBlockLayout { Block, Strip }

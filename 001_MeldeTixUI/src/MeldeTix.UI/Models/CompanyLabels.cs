@@ -154,3 +154,6 @@ public sealed class CompanyLabelLegend
 
     public override string ToString() => DisplayName;
 }
+
+/// <summary>The text size of a label row; saved as a number.</summary>
+public enum LabelFieldSize { Large, Normal, Small }

@@ -19,6 +19,7 @@ public sealed partial class CompanySetupStep : OnboardingStep
     /// <summary>Not done only because there was no company when this page opened: skipped.</summary>
     public override bool IsSkipped => !_saved && _hadCompany is false && CompanyService.Profiles.Count > 0;
 
+    private CompanySetupView? _view;
     private bool? _hadCompany;
     private bool _saved;
 

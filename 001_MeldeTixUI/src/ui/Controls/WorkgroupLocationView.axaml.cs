@@ -17,6 +17,9 @@ namespace MeldeTix.UI.Controls;
 /// </summary>
 public partial class WorkgroupLocationView : UserControl
 {
+    private const string JoinLabel = "Join a workgroup…";
+    private const string CreateLabel = "Start a new workgroup…";
+
     private IReadOnlyList<WorkgroupEntry> _workgroups = Array.Empty<WorkgroupEntry>();
     private string? _joinFolder;
     private string? _createFolder;

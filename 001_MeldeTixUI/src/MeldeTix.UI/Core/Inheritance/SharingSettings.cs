@@ -69,3 +69,9 @@ public sealed class LibraryOfflineException : InvalidOperationException
     {
     }
 }
+
+/// <summary>Where the libraries live; saved as a number, so members are only ever added at the end.</summary>
+public enum LibraryMode { NotChosen, ThisComputer, Workgroup }
+
+/// <summary>What somebody who saved over another's change chose to do about it.</summary>
+public enum ItemConflictChoice { KeepMine, KeepBoth, Cancel }

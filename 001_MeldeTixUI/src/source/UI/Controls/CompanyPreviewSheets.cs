@@ -6,6 +6,10 @@ namespace MeldeTix.UI.Controls;
 
 public partial class CompanyPreviewSheet : UserControl
 {
+	private ICompanyStylePreview? _preview;
+	private CompanyProfile? _profile;
+	private CompanyPreviewPage _page;
+
 	public CompanyPreviewSheet() => InitializeComponent();
 
 	public CompanyPreviewSheet(ICompanyStylePreview preview, CompanyProfile profile, CompanyPreviewPage page)

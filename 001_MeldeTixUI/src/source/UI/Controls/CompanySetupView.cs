@@ -5,6 +5,8 @@ namespace MeldeTix.UI.Controls;
 
 public partial class CompanySetupView : UserControl
 {
+	private readonly CompanyProfile _draft;
+
 	public CompanySetupView() : this(new CompanyProfile()) { }
 
 	public CompanySetupView(CompanyProfile draft)
