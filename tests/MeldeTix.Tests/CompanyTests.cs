@@ -1,0 +1,97 @@
+using System.Text.Json;
+using MeldeTix.UI.Core;
+using MeldeTix.UI.Models;
+
+namespace MeldeTix.Tests;
+
+// C1, C5, C7: company profiles and their file, the label rules, the power margin.
+[Collection(TestData.Collection)]
+public class CompanyTests
+{
+    public CompanyTests() => TestData.Reset();
+
+    [Fact]
+    public void A_new_company_is_added_beside_the_others_with_its_own_id()
+    {
+        var before = CompanyService.Profiles.Count;
+        var acme = CompanyService.Create("Acme");
+        var beta = CompanyService.Create("Beta");
+
+        Assert.NotEqual(acme.Id, beta.Id);
+        Assert.Equal(before + 2, CompanyService.Profiles.Count);
+        Assert.Contains(CompanyService.Profiles, p => p.Id == acme.Id && p.Name == "Acme");
+    }
+
+    [Fact]
+    public void A_company_file_brings_its_rules_and_logo_into_a_new_company_that_is_still_there_after_a_restart()
+    {
+        var dir = TestData.NewFolder();
+        var logo = Path.Combine(dir, "wide.png");
+        File.WriteAllBytes(logo, [1, 2, 3, 4]);
+        var profile = new CompanyProfile { Name = "Export Co", AccentColor = "#C8323A", PendingLogo = logo };
+        profile.Prepare.PowerMargin.Unit = CompanyPowerMarginUnit.Amps;
+        profile.FieldMap.SetUserFieldName(1, "Gel");
+        profile.Labels.Rules.Add(new CompanyLabelRule { Op = CompanyLabelRuleOp.Range, From = "1", To = "9", LegendId = "x" });
+        var file = Path.Combine(dir, "export" + CompanyService.FileExtension);
+
+        CompanyService.ExportFile(profile, file);
+        var imported = CompanyService.ImportFile(file);
+        CompanyService.Commit(imported);
+
+        Assert.NotEqual(profile.Id, imported.Id);
+        Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(imported.PendingLogo!));
+        // Read back from its file, as a restarted app would.
+        var stored = JsonSerializer.Deserialize<CompanyProfile>(
+            File.ReadAllText(Path.Combine(CompanyService.Store.Folder, imported.Id + CompanyService.StoreExtension)))!;
+        Assert.Equal(("Export Co", "#C8323A", CompanyPowerMarginUnit.Amps, "Gel"),
+            (stored.Name, stored.AccentColor, stored.Prepare.PowerMargin.Unit, stored.FieldMap.UserFieldName(1)));
+        Assert.Equal(CompanyLabelRuleOp.Range, Assert.Single(stored.Labels.Rules).Op);
+        Assert.True(CompanyService.Profiles.Single(p => p.Id == imported.Id).HasLogo);
+    }
+
+    [Fact]
+    public void Import_names_a_nameless_company_after_its_file_and_refuses_what_is_not_one()
+    {
+        var dir = TestData.NewFolder();
+        var nameless = Path.Combine(dir, "Lighting Co.fpcompany");
+        File.WriteAllText(nameless, """{ "name": " " }""");
+        var empty = Path.Combine(dir, "empty.fpcompany");
+        File.WriteAllText(empty, "null");
+
+        Assert.Equal("Lighting Co", CompanyService.ImportFile(nameless).Name);
+        Assert.Throws<InvalidDataException>(() => CompanyService.ImportFile(empty));
+    }
+
+    [Theory]
+    [InlineData(CompanyLabelRuleOp.Is, "Wash", "", "", " wash ", true)]
+    [InlineData(CompanyLabelRuleOp.Is, "", "", "", "", false)]
+    [InlineData(CompanyLabelRuleOp.Range, "", "10", "20", "10", true)]
+    [InlineData(CompanyLabelRuleOp.Range, "", "10", "20", "100", false)]
+    [InlineData(CompanyLabelRuleOp.Range, "", "", "5", "3", true)]
+    [InlineData(CompanyLabelRuleOp.Range, "", "B", "D", "c", true)]
+    [InlineData(CompanyLabelRuleOp.Range, "", "", "", "3", false)]
+    public void A_label_rule_matches_an_exact_value_or_an_open_ended_range(
+        CompanyLabelRuleOp op, string value, string from, string to, string fixture, bool matches)
+    {
+        var rule = new CompanyLabelRule { Op = op, Value = value, From = from, To = to };
+        Assert.Equal(matches, rule.Matches(fixture));
+    }
+
+    [Fact]
+    public void Without_a_default_the_first_legend_is_used_and_without_legends_the_standard_one()
+    {
+        var labels = new CompanyLabels();
+        Assert.Same(CompanyLabels.Fallback, labels.DefaultLegend);
+        labels.Legends.Add(new CompanyLabelLegend { Name = "Front" });
+        labels.DefaultLegendId = "gone";
+        Assert.Equal("Front", labels.DefaultLegend.Name);
+    }
+
+    [Theory]
+    [InlineData(CompanyPowerMarginUnit.Percent, 10, 16, 14.4)]
+    [InlineData(CompanyPowerMarginUnit.Amps, 2, 16, 14)]
+    [InlineData(CompanyPowerMarginUnit.Amps, 20, 16, 0)]
+    public void The_power_margin_keeps_a_share_or_some_amps_free_and_never_goes_below_zero(
+        CompanyPowerMarginUnit unit, double value, double rating, double usable)
+        => Assert.Equal(usable, new CompanyPowerMargin { Unit = unit, Value = value }.UsableAmps(rating), 6);
+}
