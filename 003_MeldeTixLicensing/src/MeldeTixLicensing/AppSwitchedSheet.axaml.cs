@@ -90,9 +90,9 @@ public partial class AppSwitchedSheet : UserControl
     internal static string? MessageFor(UpdateInstallOutcome outcome) => outcome switch
     {
         UpdateInstallOutcome.Launched or UpdateInstallOutcome.Cancelled => null,
-        UpdateInstallOutcome.NoInstallerRegistered or UpdateInstallOutcome.HostNotRegistered
+        UpdateInstallOutcome.InstallerDownloadFailed or UpdateInstallOutcome.InstallerMissing
             => "Could not get the installer. Check your internet connection and try again.",
-        UpdateInstallOutcome.Unverified
+        UpdateInstallOutcome.VerificationFailed
             => "Update could not be verified. Please try again later.",
         _ => "Could not open the installer. Please try again.",
     };
@@ -126,7 +126,7 @@ public partial class AppSwitchedSheet : UserControl
         catch (Exception ex)
         {
             PackageLog.Error("License", "App switch: opening the installer failed", ex);
-            outcome = UpdateInstallOutcome.ProtocolFailed;
+            outcome = UpdateInstallOutcome.Failed;
         }
         PackageLog.Debug("License", $"App switch: open installer - {outcome}");
 

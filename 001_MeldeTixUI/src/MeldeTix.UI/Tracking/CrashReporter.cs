@@ -163,7 +163,7 @@ public static class CrashReporter
         if (!AutomaticReportsEnabled) // off mid-run: a crash from now on is not sent or queued
             return;
         // The email is not a crash detail; it lets one person be told apart from another without guessing.
-        var email = PreferencesService.Preferences.Get("user.email", "");
+        var email = PreferencesService.Preferences.Get("bugreport.email", "");
         var payload = JsonSerializer.Serialize(new
         {
             kind = "crash",
@@ -258,7 +258,7 @@ public static class CrashReporter
             // goes in as it is: it is code-supplied (job/item/path) and the path matters to locate the
             // fault; what worth redacting in it also gets the crash log's redaction.
             var description = LogRedactor.Redact(BuildOperationDescription(operation, context));
-            var email = PreferencesService.Preferences.Get("user.email", "");
+            var email = PreferencesService.Preferences.Get("bugreport.email", "");
             var payload = JsonSerializer.Serialize(new
             {
                 kind = "crash",

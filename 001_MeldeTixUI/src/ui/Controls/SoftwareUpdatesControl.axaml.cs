@@ -29,7 +29,7 @@ public partial class SoftwareUpdatesControl : UserControl, IPreferenceSection
 
     public void Load()
     {
-        StartupCheckToggle.IsChecked = PreferencesService.Preferences.Get<bool>(CheckOnStartupKey, defaultValue: true);
+        StartupCheckToggle.IsChecked = PreferencesService.Preferences.Get<bool>(UpdateService.CheckOnStartupKey, defaultValue: true);
 
         ReinstallButton.IsVisible = UpdateService.CanOpenInstaller;
 
@@ -94,7 +94,7 @@ public partial class SoftwareUpdatesControl : UserControl, IPreferenceSection
             return;
         }
 
-        PreferencesService.Preferences.Set(CheckOnStartupKey, StartupCheckToggle.IsChecked);
+        PreferencesService.Preferences.Set(UpdateService.CheckOnStartupKey, StartupCheckToggle.IsChecked);
         PreferencesService.Save();
         FillStartup();
     }
