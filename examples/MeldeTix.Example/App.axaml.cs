@@ -1,0 +1,34 @@
+using Avalonia;
+using Avalonia.Markup.Xaml;
+using MeldeTix.Licensing;
+using MeldeTix.UI.Core;
+using MeldeTix.UI.Core.Updates;
+using MeldeTix.UI.Tracking;
+
+namespace MeldeTix.Example;
+
+public partial class App : Application
+{
+    public const string ProductId = "MeldeTixExample";
+
+    // Server addresses come from settings; unset, they point at the stand-ins of stubs/ on this machine.
+    private static string Setting(string name, string fallback) =>
+        Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : fallback;
+
+    public override void Initialize()
+    {
+        AppBootstrap.Initialize("MeldeTix Example", appVersion: "1.0.0",
+            startupArgs: Environment.GetCommandLineArgs().Skip(1).ToArray());
+        CrashReporter.Initialize(Setting("MELDETIX_REPORTS_API", "http://localhost:5180/reports"), AppInfo.AppName, "1.0.0");
+        LicenseService.Initialize(AppInfo.AppName, ProductId, Setting("MELDETIX_LICENSE_API", "http://localhost:5180/license"));
+        UpdateService.Initialize(Setting("MELDETIX_INSTALLER_API", "http://localhost:5180/installer"), ProductId, AppInfo.IsBeta);
+        AvaloniaXamlLoader.Load(this);
+        AppMenu.Prepare(this);
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        AppBootstrap.ConfigureDesktopLifetime(ApplicationLifetime!, () => new MainWindow());
+        base.OnFrameworkInitializationCompleted();
+    }
+}
