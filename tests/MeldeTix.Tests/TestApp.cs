@@ -1,0 +1,16 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Themes.Fluent;
+
+[assembly: AvaloniaTestApplication(typeof(MeldeTix.Tests.TestApp))]
+
+namespace MeldeTix.Tests;
+
+/// <summary>Headless application the UI tests run in.</summary>
+public class TestApp : Application
+{
+    public override void Initialize() => Styles.Add(new FluentTheme());
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
