@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(MeldeTix.Tests.TestApp))]
+// The tests share the app's statics (shared folder, services), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MeldeTix.Tests;
 
