@@ -1,10 +1,14 @@
 using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
+using MeldeTix.UI.Interactions;
 using MeldeTix.UI.Models;
 
 namespace MeldeTix.Tests;
 
-// C1, C5, C7: company profiles and their file, the label rules, the power margin.
+// C1, C2, C5, C7: company profiles and their file, a picked logo, the label rules, the power margin.
 [Collection(TestData.Collection)]
 public class CompanyTests
 {
@@ -47,6 +51,27 @@ public class CompanyTests
             (stored.Name, stored.AccentColor, stored.Prepare.PowerMargin.Unit, stored.FieldMap.UserFieldName(1)));
         Assert.Equal(CompanyLabelRuleOp.Range, Assert.Single(stored.Labels.Rules).Op);
         Assert.True(CompanyService.Profiles.Single(p => p.Id == imported.Id).HasLogo);
+    }
+
+    /// <summary>64×32: red on the left, white on the right.</summary>
+    private const string RedLogo = "iVBORw0KGgoAAAANSUhEUgAAAEAAAAAgCAIAAAAt/+nTAAAAOklEQVR42u3PIREAAAgAMTIh6S9oBRkQuP19gUVnvT7PBQAAAAAAAAAAAAAAAAAAAAAAAAAAAADAtQWWXcTxjyelKAAAAABJRU5ErkJggg==";
+
+    [AvaloniaFact]
+    public void A_dropped_logo_is_optimised_into_the_draft_and_brings_its_colour()
+    {
+        var logo = Path.Combine(TestData.NewFolder(), "logo.png");
+        File.WriteAllBytes(logo, Convert.FromBase64String(RedLogo));
+        var draft = new CompanyProfile();
+        var fields = new CompanyFieldsView();
+        fields.Load(draft);
+        var zone = fields.FindControl<CompanyLogoField>("WideLogo")!.FindControl<FileDropZone>("Zone")!;
+
+        zone.RaiseEvent(new FileDropEventArgs(FileDrop.FileDroppedEvent, zone, [logo]));
+
+        Assert.True(File.Exists(draft.PendingLogo));
+        Assert.Equal(logo, draft.PendingLogoSource);
+        Assert.StartsWith("#C", draft.AccentColor);
+        Assert.Equal(CompanyService.SuggestColors(draft.PendingLogo!)[0], draft.AccentColor);
     }
 
     [Fact]
