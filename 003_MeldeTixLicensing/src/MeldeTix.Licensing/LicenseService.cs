@@ -492,7 +492,7 @@ public class LicenseService
     /// Startup license check without a sheet: with a fresh cached license nothing is
     /// asked - with an expired one the license is checked, and a problem is shown as a toast.
     /// </summary>
-    internal async Task VerifyOnStartupAsync()
+    public async Task VerifyOnStartupAsync()
     {
         var lic = CurrentLicense;
         if (lic == null)
