@@ -102,3 +102,19 @@ internal static class AppDataStore
 #pragma warning restore CA1031
     }
 }
+
+/// <summary>
+/// Everything in the preferences file: the settings, the window positions per
+/// monitor arrangement (<see cref="ScreenFingerprint"/>) and the last update check.
+/// </summary>
+internal class AppData
+{
+    [JsonPropertyName("preferences")]
+    public UserPreferences Preferences { get; set; } = new();
+
+    [JsonPropertyName("windowSetups")]
+    public Dictionary<string, Dictionary<string, WindowSettings>> WindowSetups { get; set; } = new();
+
+    [JsonPropertyName("updateCheck")]
+    public MeldeTix.UI.Core.Updates.UpdateCheckCache? UpdateCheck { get; set; }
+}
