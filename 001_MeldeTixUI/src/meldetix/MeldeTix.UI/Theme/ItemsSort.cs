@@ -3,13 +3,14 @@ using System.Collections.Specialized;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using MeldeTix.UI.Helpers;
 
 namespace MeldeTix.UI.Theme;
 
 /// <summary>
-/// Order of the choices in a list. With a rule (the theme gives every ComboBox "Alphabetical", see
-/// Theme/ItemsSort.axaml) the items show sorted by their text; an empty rule keeps the listed order.
-/// A live (observable) list always keeps its own order.
+/// Order of the choices in a list: <c>Rule</c> names a <see cref="SortingService"/> rule the items are
+/// sorted with (the theme gives every ComboBox "Natural", see Theme/ItemsSort.axaml); an empty rule
+/// keeps the listed order. A live (observable) list always keeps its own order.
 /// </summary>
 public static class ItemsSort
 {
@@ -33,15 +34,15 @@ public static class ItemsSort
 
     private static void Apply(ItemsControl list)
     {
-        var sort = !string.IsNullOrEmpty(GetRule(list));
-        if (list.ItemsSource is SortedItems && sort)
+        var comparer = string.IsNullOrEmpty(GetRule(list)) ? null : SortingService.Instance.Get(GetRule(list)!);
+        if (list.ItemsSource is SortedItems && comparer != null)
             return;
         var listed = list.ItemsSource is SortedItems ? list.GetValue(ListedProperty) : list.ItemsSource;
         list.SetValue(ListedProperty, listed);
 
-        var shown = !sort || listed is null or INotifyCollectionChanged
+        var shown = comparer is null || listed is null or INotifyCollectionChanged
             ? listed
-            : new SortedItems(listed.Cast<object?>().OrderBy(i => i?.ToString(), StringComparer.CurrentCultureIgnoreCase));
+            : new SortedItems(listed.Cast<object?>().OrderBy(i => i, comparer));
         if (ReferenceEquals(shown, list.ItemsSource))
             return;
 
