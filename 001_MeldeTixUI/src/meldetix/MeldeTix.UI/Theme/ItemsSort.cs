@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Specialized;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using MeldeTix.UI.Helpers;
 
 namespace MeldeTix.UI.Theme;
@@ -34,21 +33,20 @@ public static class ItemsSort
 
     private static void Apply(ItemsControl list)
     {
-        var comparer = string.IsNullOrEmpty(GetRule(list)) ? null : SortingService.Instance.Get(GetRule(list)!);
-        if (list.ItemsSource is SortedItems && comparer != null)
+        var rule = GetRule(list);
+        var comparer = string.IsNullOrEmpty(rule) ? null : SortingService.Instance.Get(rule);
+        if (list.ItemsSource is SortedItems)
+        {
+            // Shown sorted: stays so under a rule, goes back to the listed order without one.
+            if (comparer is null)
+                list.SetCurrentValue(ItemsControl.ItemsSourceProperty, list.GetValue(ListedProperty));
             return;
-        var listed = list.ItemsSource is SortedItems ? list.GetValue(ListedProperty) : list.ItemsSource;
-        list.SetValue(ListedProperty, listed);
-
-        var shown = comparer is null || listed is null or INotifyCollectionChanged
-            ? listed
-            : new SortedItems(listed.Cast<object?>().OrderBy(i => i, comparer));
-        if (ReferenceEquals(shown, list.ItemsSource))
+        }
+        if (comparer is null || list.ItemsSource is null or INotifyCollectionChanged)
             return;
-
-        var selected = (list as SelectingItemsControl)?.SelectedItem;
-        list.SetCurrentValue(ItemsControl.ItemsSourceProperty, shown);
-        if (selected is not null && list is SelectingItemsControl selecting)
-            selecting.SelectedItem = selected;
+        // The selected item stays selected: the control keeps it when it is in the new list.
+        list.SetValue(ListedProperty, list.ItemsSource);
+        list.SetCurrentValue(ItemsControl.ItemsSourceProperty,
+            new SortedItems(list.ItemsSource.Cast<object?>().OrderBy(i => i, comparer)));
     }
 }
