@@ -9,7 +9,6 @@ using MeldeTix.UI.Models;
 namespace MeldeTix.Tests;
 
 // C1, C2, C5, C7: company profiles and their file, a picked logo, the label rules, the power margin.
-[Collection(TestData.Collection)]
 public class CompanyTests
 {
     public CompanyTests() => TestData.Reset();

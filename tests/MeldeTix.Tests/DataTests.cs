@@ -5,38 +5,26 @@ using MeldeTix.UI.Core;
 
 namespace MeldeTix.Tests;
 
-/// <summary>One app folder in the temp folder for the whole run: the stores keep the
-/// folder they were opened in, so these tests run one at a time.</summary>
-[CollectionDefinition(Collection, DisableParallelization = true)]
-public sealed class TestData
+/// <summary>One app folder in the temp folder for these tests.</summary>
+public static class TestData
 {
-    public const string Collection = "App data";
-
-    public static string Root { get; } = Create();
-
-    private static string Create()
-    {
-        var root = Path.Combine(Path.GetTempPath(), "meldetix-tests-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(root);
-        AppPaths.SharedFolderForTests = root;
-        LibraryLocation.Settings.BackupPath = Path.Combine(root, "Backups");
-        return root;
-    }
+    public static string Root { get; } = Directory.CreateTempSubdirectory("meldetix-data-").FullName;
 
     public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N")[..8])).FullName;
 
-    /// <summary>This computer's libraries, nobody signed in, and the store rules as shipped.</summary>
+    /// <summary>This folder (other tests may have moved it), this computer's libraries,
+    /// nobody signed in, and the store rules as shipped.</summary>
     public static void Reset()
     {
-        _ = Root;
-        if (LibraryLocation.IsWorkgroup) LibraryLocation.SwitchTo(null);
+        AppPaths.SharedFolderForTests = Root;
+        LibraryLocation.Settings.BackupPath = Path.Combine(Root, "Backups");
+        LibraryLocation.SwitchTo(null);
         UserIdentity.Provider = null;
         ItemStore.LockTimeout = TimeSpan.FromMinutes(3);
     }
 }
 
 // C8, C9, C10, C11, C12, C13: workgroups, backups, moving app data, recent lists, shared items, safe reading.
-[Collection(TestData.Collection)]
 public class DataTests
 {
     private sealed record Note(string Id, string Text);
