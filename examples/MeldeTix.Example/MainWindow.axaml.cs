@@ -64,6 +64,31 @@ public partial class MainWindow : FpWindow
             SheetService.Instance.ShowSheet(sheet).Dismissible().Show();
         });
 
+        Add(CompanyButtons, "Save", () =>
+        {
+            CompanyService.Commit(_draft);
+            CompanyLogos.Save();
+            LoadCompany();
+            MeldeTixApp.ToastManager.CreateToast("Company saved").ShowSuccess();
+        });
+        Add(CompanyButtons, "House style", () => CompanyStyleSheet.Show(CompanyButtons));
+        Add(CompanyButtons, "Export", async () =>
+        {
+            if (await FilePicker.SaveFileAsync(this, "Export company") is { } path) CompanyService.ExportFile(_draft, path);
+        });
+        Add(CompanyButtons, "Import", async () =>
+        {
+            if (await FilePicker.OpenFileAsync(this, "Import company") is not { } path) return;
+            CompanyService.Commit(CompanyService.ImportFile(path));
+            LoadCompany();
+        });
+        ApplyWorkgroup.Click += async (_, _) =>
+        {
+            if (WorkgroupHost.Content is WorkgroupLocationView view && await view.ApplyAsync()) LoadWorkgroup();
+        };
+        LoadCompany();
+        LoadWorkgroup();
+
         ShortcutService.Instance.Register("Ctrl+Shift+B", "Report a bug", ShowBugReport, alwaysActive: true);
         WindowLifecycle.HasUnsavedChangesCallback = () => UnsavedBox.IsChecked == true;
         WindowLifecycle.StartupSheetsCallback = async _ =>
@@ -76,6 +101,27 @@ public partial class MainWindow : FpWindow
             CrashReporter.NotifyIfCrashed();
             Preferences.Load();
         };
+    }
+
+    private CompanyProfile _draft = null!;
+
+    private void LoadCompany()
+    {
+        _draft = CompanyService.Company?.Clone() ?? CompanyService.Create("My company");
+        CompanyFields.Load(_draft);
+        CompanyLogos.Load();
+        CompanyLabels.Load(_draft.Labels);
+        CompanyFieldNames.Load(_draft.FieldMap);
+        CompanyPrepare.Load(_draft.Prepare);
+    }
+
+    // The view fills its list once, so a new one is made after each change.
+    private void LoadWorkgroup()
+    {
+        var view = new WorkgroupLocationView();
+        view.CanApplyChanged += () => ApplyWorkgroup.IsEnabled = view.CanApply && view.IsChange;
+        WorkgroupHost.Content = view;
+        ApplyWorkgroup.IsEnabled = false;
     }
 
     private static void ShowBugReport() =>
