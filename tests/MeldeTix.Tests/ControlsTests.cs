@@ -1,0 +1,179 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Media;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using MeldeTix.UI.Controls;
+using MeldeTix.UI.Core;
+
+namespace MeldeTix.Tests;
+
+// U-theme: the library theme, the status controls, the Labeled* rows and the SettingsView section host.
+public class ControlsTests
+{
+    private static Window Open(Control content)
+    {
+        var window = new Window { Width = 900, Height = 600, Content = content };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static SettingsPage Page(string title, bool locked = false, bool footer = false, string? keywords = null)
+        => new() { Title = title, IsLocked = locked, IsFooter = footer, Keywords = keywords, Children = { new TextBlock { Text = title } } };
+
+    private static Color ColorOf(IBrush? brush) => Assert.IsAssignableFrom<ISolidColorBrush>(brush).Color;
+
+    private static Button Entry(SettingsView view, SettingsPage page)
+        => view.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("NavItem")
+            && b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == page.Title));
+
+    [AvaloniaFact]
+    public void Theme_draws_the_controls_and_follows_light_and_dark()
+    {
+        var badge = new Badge { Text = "Beta", Variant = BadgeVariant.Success };
+        var alert = new Alert { Title = "Failed", Message = "No network", Variant = AlertVariant.Error };
+        var toggle = new LabeledToggleSwitch { Title = "Check on startup" };
+        var card = new ProgressCard { Classes = { "Success" }, IsActive = false, Value = 30, Content = new TextBlock() };
+        var view = new SettingsView { Pages = { Page("License"), Page("Terms") } };
+        var window = Open(new StackPanel { Children = { badge, alert, toggle, card, view } });
+
+        Assert.NotNull(toggle.FindDescendantOfType<ToggleSwitch>());
+        Assert.Contains(alert.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "No network" && t.IsVisible);
+        var bar = card.FindDescendantOfType<ProgressBar>()!;
+        Assert.True(bar.IsVisible);   // a finished card keeps a full bar
+        Assert.Equal(100, bar.Value);
+
+        PreferencesService.Preferences.ThemeMode = ThemeMode.Dark;
+        ThemeApplier.ApplyThemeMode();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(ThemeVariant.Dark, window.ActualThemeVariant);
+        var dark = ColorOf(badge.Foreground);
+
+        PreferencesService.Preferences.ThemeMode = ThemeMode.Light;
+        ThemeApplier.ApplyThemeMode();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Application.Current!.TryGetResource("SuccessColor", ThemeVariant.Light, out var light));
+        Assert.Equal(light, ColorOf(badge.Foreground));
+        Assert.NotEqual(dark, ColorOf(badge.Foreground));
+
+        Assert.True(Avalonia.Platform.AssetLoader.Exists(new Uri("avares://MeldeTix.UI/Assets/Defaults/MeldeTixCover.png")));
+        // The beta overlay both ThemeApplier and the installer load by its avares URI.
+        var merged = Application.Current.Resources.MergedDictionaries;
+        ThemeApplier.ApplyBetaColors();
+        try
+        {
+            var beta = Assert.IsType<ResourceInclude>(merged[^1]);
+            Assert.True(beta.TryGetResource("PrimaryColor", ThemeVariant.Light, out var accent));
+            Assert.True(Application.Current.TryGetResource("PrimaryColor", ThemeVariant.Light, out var used));
+            Assert.Equal(accent, used);
+        }
+        finally
+        {
+            merged.RemoveAt(merged.Count - 1);
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void SettingsView_opens_only_unlocked_sections()
+    {
+        var license = Page("License");
+        var terms = Page("Terms", locked: true);
+        var help = Page("Help", footer: true);
+        var view = new SettingsView { Pages = { license, terms, help } };
+        var window = Open(view);
+
+        Assert.Same(license, view.SelectedPage);
+        Assert.False(Entry(view, terms).IsEnabled);
+        view.Show(terms);
+        Assert.Same(license, view.SelectedPage);
+
+        terms.IsLocked = false;
+        Assert.True(Entry(view, terms).IsEnabled);
+        view.Show(terms);
+        Assert.Same(terms, view.SelectedPage);
+        Assert.True(terms.IsEnabled && terms.IsHitTestVisible);
+        Assert.False(license.IsEnabled || license.IsHitTestVisible);
+
+        Entry(view, help).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Same(help, view.SelectedPage);
+        Assert.Contains("Selected", Entry(view, help).Classes);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SettingsView_search_keeps_matching_sections_and_says_when_none_match()
+    {
+        var license = Page("License");
+        var products = Page("Products", keywords: "apps download");
+        var view = new SettingsView { Pages = { license, products } };
+        var window = Open(view);
+        var search = view.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "PART_Search");
+        var noResults = view.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "PART_NoResults");
+
+        search.Text = "download";
+        Dispatcher.UIThread.RunJobs();   // TextChanged comes after the change
+        Assert.Same(products, view.SelectedPage);
+        Assert.Single(view.GetVisualDescendants().OfType<Button>(), b => b.Classes.Contains("NavItem") && b.IsVisible);
+
+        search.Text = "zzz";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(view.SelectedPage);
+        Assert.True(noResults.IsVisible);
+
+        view.Show(license);   // opening a section from code clears a search that hides it
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(license, view.SelectedPage);
+        Assert.False(noResults.IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Labeled_rows_follow_their_inner_control_both_ways()
+    {
+        var toggle = new LabeledToggleSwitch { Title = "Toasts" };
+        var combo = new LabeledComboBox { Title = "Theme", ItemsSource = new[] { "Light", "Dark" } };
+        var number = new LabeledNumericUpDown { Title = "Days", Minimum = 1, Maximum = 30, Value = 7 };
+        var check = new LabeledCheckBox { Title = "Libraries" };
+        var window = Open(new StackPanel { Children = { toggle, combo, number, check } });
+
+        var inner = toggle.FindDescendantOfType<ToggleSwitch>()!;
+        inner.SetCurrentValue(ToggleButton.IsCheckedProperty, true);
+        Assert.True(toggle.IsChecked);
+        toggle.IsChecked = false;
+        Assert.False(inner.IsChecked);
+
+        combo.FindDescendantOfType<ComboBox>()!.SelectedIndex = 1;
+        Assert.Equal("Dark", combo.SelectedItem);
+
+        var upDown = number.FindDescendantOfType<NumericUpDown>()!;
+        Assert.Equal(7, upDown.Value);
+        upDown.SetCurrentValue(NumericUpDown.ValueProperty, 12m);
+        Assert.Equal(12, number.Value);
+
+        check.FindDescendantOfType<CheckBox>()!.SetCurrentValue(ToggleButton.IsCheckedProperty, true);
+        Assert.True(check.IsChecked);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Labeled_radio_buttons_of_one_group_uncheck_each_other()
+    {
+        var keep = new LabeledRadioButton { GroupName = "UninstallData", Title = "Keep my data", IsChecked = true };
+        var remove = new LabeledRadioButton { GroupName = "UninstallData", Title = "Also remove my data" };
+        var window = Open(new StackPanel { Children = { keep, remove } });
+
+        remove.FindDescendantOfType<RadioButton>()!.SetCurrentValue(ToggleButton.IsCheckedProperty, true);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(remove.IsChecked);
+        Assert.False(keep.IsChecked);
+        window.Close();
+    }
+}
