@@ -150,7 +150,7 @@ public class ControlsTests
         toggle.IsChecked = false;
         Assert.False(inner.IsChecked);
 
-        combo.FindDescendantOfType<ComboBox>()!.SelectedIndex = 1;
+        combo.FindDescendantOfType<ComboBox>()!.SetCurrentValue(SelectingItemsControl.SelectedItemProperty, "Dark");
         Assert.Equal("Dark", combo.SelectedItem);
 
         var upDown = number.FindDescendantOfType<NumericUpDown>()!;

@@ -4,10 +4,12 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(MeldeTix.Tests.TestApp))]
+// The tests share the app's statics (shared folder, services), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MeldeTix.Tests;
 
-/// <summary>Headless application with the themes an app of this product includes.</summary>
+/// <summary>Headless application the UI tests run in, with the themes an app of this product includes.</summary>
 public class TestApp : Application
 {
     public override void Initialize()
@@ -20,6 +22,6 @@ public class TestApp : Application
 
     private static StyleInclude Include(string uri) => new(new Uri("avares://MeldeTix.Tests/")) { Source = new Uri(uri) };
 
-    public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
