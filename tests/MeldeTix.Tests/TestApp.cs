@@ -4,22 +4,26 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(MeldeTix.Tests.TestApp))]
+// The tests share the app's statics (shared folder, services), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MeldeTix.Tests;
 
-/// <summary>Headless test application: Fluent, the DataGrid theme and the MeldeTix.UI control themes.</summary>
+/// <summary>Headless application the UI tests run in, with the themes an app of this product includes.</summary>
 public class TestApp : Application
 {
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
         Styles.Add(Include("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml"));
-        Styles.Add(Include("avares://MeldeTix.UI/src/MeldeTix.UI/Theme/Controls/TableControls.axaml"));
+        Styles.Add(Include("avares://Avalonia.Controls.ColorPicker/Themes/Fluent/Fluent.xaml"));
+        Styles.Add(Include("avares://MeldeTix.UI/Theme/MeldeTixTheme.axaml"));
+        // Until the theme root includes it: the generic list controls (tables branch).
+        Styles.Add(Include("avares://MeldeTix.UI/Theme/Controls/TableControls.axaml"));
     }
 
-    private static StyleInclude Include(string source) =>
-        new(new Uri("avares://MeldeTix.Tests/")) { Source = new Uri(source) };
+    private static StyleInclude Include(string uri) => new(new Uri("avares://MeldeTix.Tests/")) { Source = new Uri(uri) };
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }

@@ -1543,7 +1543,7 @@ public class ListBoxColumn
     public string Width { get; set; } = "Auto"; // Pixel, Star, or Auto
     public string Alignment { get; set; } = "Left"; // Left, Center, or Right (lowercase accepted too)
     public bool AllowsSorting { get; set; } = false;
-    public string? Color { get; set; } = "Usage";
+    public string? Color { get; set; }
     public bool IsActive { get; set; } = true;
     public bool RenderAsBadge { get; set; } = false;
     public ListBoxColumnType ColumnType { get; set; } = ListBoxColumnType.Binding;
