@@ -68,6 +68,11 @@ public static class ProductService
                 product.IsInstalled = true;
                 product.InstalledVersion = local.Version;
             }
+            else
+            {
+                product.IsInstalled = false;   // uninstalled since the last look
+                product.InstalledVersion = null;
+            }
 
             // Newest version is listed first.
             if (product.Versions is { Count: > 0 })
