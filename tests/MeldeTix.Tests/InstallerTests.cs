@@ -145,16 +145,9 @@ public class InstallerTests(InstallerFixture fixture)
         fixture.UseLicense(type, Licensed);
         InstallerLaunchArgs.Parse([]);
         var window = Open();
+        await AcceptTermsAndLoad(window);
 
-        await Until(() => window.TermsSection.IsDone || window.TermsView.AcceptRow.IsVisible);
-        if (!window.TermsSection.IsDone)
-        {
-            Assert.Equal("Terms of Service", window.TermsView.TermsTitle.Text);
-            window.TermsView.AcceptCheckBox.IsChecked = true;
-            Click(window.TermsView.AcceptButton);
-        }
-        await Until(() => window.ProductsView.IsCatalogLoaded);
-
+        Assert.Equal("Terms of Service", window.TermsView.TermsTitle.Text);
         Assert.Equal(channel, ProductService.CurrentChannel);
         Assert.Equal(["MeldeTix Designer", "MeldeTix Planner"], window.ProductsView.Rows.Select(r => r.Name));
         var designer = window.ProductsView.FindRow("Designer", null)!;
@@ -251,6 +244,9 @@ public class InstallerTests(InstallerFixture fixture)
         Assert.Equal((InstallOutcome.Failed, message), (item.Outcome, item.Error));
         Assert.True(page.ResultAlert.IsVisible);
         Assert.Null(InstallService.GetInstalledProduct("Planner"));
+        if (tamper)   // reported on its own, like a crash (I13)
+            await Until(() => ReportApi.Reports.Any(r => r.GetProperty("kind").GetString() == "crash"
+                && r.GetProperty("description").GetString()!.Contains("step: verify")));
     }
 
     // ---- uninstall (I8, I9) ----
@@ -323,13 +319,13 @@ public class InstallerTests(InstallerFixture fixture)
         var window = Open();
         await AcceptTermsAndLoad(window);
 
-        await Until(() => InstallService.GetInstalledProduct("Legacy") == null);
+        await Until(() => !window.IsVisible);   // closes once the switch is done
+        Assert.Null(InstallService.GetInstalledProduct("Legacy"));
         Assert.False(File.Exists(legacy));
         Assert.NotNull(InstallService.GetInstalledProduct("Designer"));
         Assert.NotNull(InstallService.GetInstalledProduct("Planner"));
         Assert.True(File.Exists(Path.Combine(AppDataTransfer.AppFolderOf("MeldeTix Planner"), "rigs.json")));
         Assert.True(File.Exists(Path.Combine(oldData, "rigs.json")));
-        await Until(() => !window.IsVisible);
         InstallerLaunchArgs.Parse([]);
     }
 
@@ -378,7 +374,7 @@ public class InstallerTests(InstallerFixture fixture)
 
     private static async Task AcceptTermsAndLoad(MainWindow window)
     {
-        await Until(() => window.TermsSection.IsDone || window.TermsView.AcceptRow.IsVisible);
+        await Until(() => !window.TermsSection.IsLocked);   // licence checked, catalogue in
         if (!window.TermsSection.IsDone)
         {
             window.TermsView.AcceptCheckBox.IsChecked = true;
