@@ -16,6 +16,7 @@ using MeldeTix.Installer.Views;
 using MeldeTix.Installer.Views.Pages;
 using MeldeTix.Licensing;
 using MeldeTix.Stubs;
+using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
 using MeldeTix.UI.Tracking;
 using Microsoft.AspNetCore.Builder;
@@ -267,7 +268,7 @@ public class InstallerTests(InstallerFixture fixture)
         var app = Assert.Single(window.InstalledView.ItemsList.Items.Cast<InstalledAppRow>());
         app.IsSelected = true;
         Click(window.InstalledView.UninstallButton);
-        Click(await DialogButton(window, "UninstallButton"));
+        Click(await DialogButton(window, "Uninstall"));
 
         await Until(() => app.IsRemoved);
         Assert.False(File.Exists(binary));
@@ -288,9 +289,9 @@ public class InstallerTests(InstallerFixture fixture)
 
         InstallerLaunchArgs.Parse(["--uninstall", "Planner"]);
         var window = Open();
-        Click(await DialogButton(window, "UninstallButton"));
+        Click(await DialogButton(window, "Uninstall"));
         await Until(() => !File.Exists(binary));
-        Click(await DialogButton(window, null));   // "Uninstalled" notice
+        Click(await DialogButton(window, "OK"));   // "Uninstalled" notice
 
         await Until(() => !window.IsVisible);
         Assert.Null(InstallService.GetInstalledProduct("Planner"));
@@ -413,14 +414,13 @@ public class InstallerTests(InstallerFixture fixture)
             if (Directory.Exists(Path.Combine(root, name))) Directory.Delete(Path.Combine(root, name), true);
     }
 
-    /// <summary>The button of the dialog on show (by name, or its only primary button).</summary>
-    private static async Task<Button> DialogButton(Window window, string? name)
+    /// <summary>The button of the dialog on show, by its text.</summary>
+    private static async Task<Button> DialogButton(Window window, string text)
     {
         Button? button = null;
         await Until(() => (button = window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible
-            && (name != null ? b.Name == name && b.FindAncestorOfType<UninstallDialog>() != null : b.Classes.Contains("Primary")
-               && b.FindAncestorOfType<UninstallDialog>() == null && b.FindAncestorOfType<InstallPage>() == null
-               && b.FindAncestorOfType<LicensePage>() == null && b.FindAncestorOfType<TermsPage>() == null))) != null);
+            && b.Content as string == text
+            && (b.FindAncestorOfType<DialogPanel>() != null || b.FindAncestorOfType<SimpleDialogContent>() != null))) != null);
         return button!;
     }
 
