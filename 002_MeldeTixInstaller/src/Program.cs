@@ -31,6 +31,8 @@ internal static class Program
             startupArgs: args,
             termsUrl: AppConfig.TermsUrl);
         CrashReporter.Initialize(AppConfig.ReportsUrl, AppConfig.AppName, AppConfig.InstallerVersion);
+        // The installer closes itself once its work is done (uninstall, install, self-update): no "Quit?" question.
+        PreferencesService.Preferences.ConfirmExit = false;
 
         // Any licence on this computer will do: the installer installs whatever products it holds.
         LicenseService.Initialize(
