@@ -18,8 +18,6 @@ public class TestApp : Application
         Styles.Add(Include("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml"));
         Styles.Add(Include("avares://Avalonia.Controls.ColorPicker/Themes/Fluent/Fluent.xaml"));
         Styles.Add(Include("avares://MeldeTix.UI/Theme/MeldeTixTheme.axaml"));
-        // Until the theme root includes it: the generic list controls (tables branch).
-        Styles.Add(Include("avares://MeldeTix.UI/Theme/Controls/TableControls.axaml"));
     }
 
     private static StyleInclude Include(string uri) => new(new Uri("avares://MeldeTix.Tests/")) { Source = new Uri(uri) };
