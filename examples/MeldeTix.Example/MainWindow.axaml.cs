@@ -17,6 +17,7 @@ public partial class MainWindow : FpWindow
     public MainWindow()
     {
         InitializeComponent();
+        Sections.Pages.Add(new ControlsPage());
         Add(OverlayButtons, "Show a toast", () =>
             MeldeTixApp.ToastManager.CreateToast("Saved").WithContent("The example saved nothing, quickly.").ShowSuccess());
         Add(OverlayButtons, "Open a sheet", () =>
