@@ -39,6 +39,10 @@ public static class InstallerApi
             new("v1.4.0", false, "Crew lists per day.", new(2025, 5, 2)),
             new("v1.3.0", false, "Truck packing.", new(2025, 2, 14)),
         ]),
+        new("MeldeTixExample", "MeldeTix Example", "app", "The library example.", [],
+        [
+            new("v1.1.0", false, "The example checks for updates.", new(2025, 6, 5)),
+        ]),
         new("PowerTools", "Power Tools", "feature", "Power calculation per phase.", ["Designer"], []),
         new("Installer", "MeldeTix Installer", "installer", "", [],
         [
