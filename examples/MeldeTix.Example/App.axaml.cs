@@ -11,6 +11,8 @@ public partial class App : Application
 {
     public const string ProductId = "MeldeTixExample";
 
+    public static bool RequireLicense { get; } = Environment.GetCommandLineArgs().Contains("--require-license");
+
     // Server addresses come from settings; unset, they point at the stand-ins of stubs/ on this machine.
     private static string Setting(string name, string fallback) =>
         Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : fallback;
@@ -20,7 +22,9 @@ public partial class App : Application
         AppBootstrap.Initialize("MeldeTix Example", appVersion: "1.0.0",
             startupArgs: Environment.GetCommandLineArgs().Skip(1).ToArray());
         CrashReporter.Initialize(Setting("MELDETIX_REPORTS_API", "http://localhost:5180/reports"), AppInfo.AppName, "1.0.0");
-        LicenseService.Initialize(AppInfo.AppName, ProductId, Setting("MELDETIX_LICENSE_API", "http://localhost:5180/license"));
+        // --require-license gates the app on a valid licence (the start-up gate); without it the check only shows toasts.
+        LicenseService.Initialize(AppInfo.AppName, ProductId, Setting("MELDETIX_LICENSE_API", "http://localhost:5180/license"),
+            requireLicense: RequireLicense);
         UpdateService.Initialize(Setting("MELDETIX_INSTALLER_API", "http://localhost:5180/installer"), ProductId, AppInfo.IsBeta);
         AvaloniaXamlLoader.Load(this);
         AppMenu.Prepare(this);

@@ -95,7 +95,8 @@ public partial class MainWindow : FpWindow
         WindowLifecycle.StartupSheetsCallback = async _ =>
         {
             await OnboardingService.ShowIfNeededAsync();
-            await LicenseService.Instance.VerifyOnStartupAsync();
+            if (App.RequireLicense) await LicenseService.Instance.ShowAsync();
+            else await LicenseService.Instance.VerifyOnStartupAsync();
         };
         Loaded += (_, _) =>
         {
