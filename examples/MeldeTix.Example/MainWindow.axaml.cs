@@ -92,6 +92,12 @@ public partial class MainWindow : FpWindow
 
         ShortcutService.Instance.Register("Ctrl+Shift+B", "Report a bug", ShowBugReport, alwaysActive: true);
         WindowLifecycle.HasUnsavedChangesCallback = () => UnsavedBox.IsChecked == true;
+        WindowLifecycle.SaveOnCloseCallback = () =>
+        {
+            AppLogger.Log("[EXAMPLE] saved before closing");
+            UnsavedBox.IsChecked = false;
+            return Task.CompletedTask;
+        };
         WindowLifecycle.StartupSheetsCallback = async _ =>
         {
             await OnboardingService.ShowIfNeededAsync();
