@@ -104,6 +104,12 @@ public partial class MainWindow : FpWindow
             if (App.RequireLicense) await LicenseService.Instance.ShowAsync();
             else await LicenseService.Instance.VerifyOnStartupAsync();
         };
+        // Preferences are kept when the window closes.
+        Closing += (_, _) =>
+        {
+            Preferences.Save();
+            PreferencesService.Save();
+        };
         Loaded += (_, _) =>
         {
             CrashReporter.NotifyIfCrashed();
