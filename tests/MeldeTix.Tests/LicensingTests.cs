@@ -4,10 +4,12 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using MeldeTix.Licensing;
 using MeldeTix.Stubs;
 using MeldeTix.UI.Core;
+using MeldeTix.UI.Core.Updates;
 
 namespace MeldeTix.Tests;
 
@@ -185,5 +187,31 @@ public class LicensingTests
         Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage));
         // Validation alone forgets only a demo the server no longer knows
         Assert.Equal(expected != LicenseStatus.DemoEnded, Storage.LoadAll().Any());
+    }
+
+    // L4: the app-switched sheet names the apps now on the licence and says why the installer did not open.
+    [AvaloniaTheory]
+    [InlineData(UpdateInstallOutcome.Launched, null)]
+    [InlineData(UpdateInstallOutcome.InstallerMissing, "Could not get the installer")]
+    [InlineData(UpdateInstallOutcome.VerificationFailed, "could not be verified")]
+    [InlineData(UpdateInstallOutcome.Failed, "Could not open the installer")]
+    public void App_switched_sheet_names_the_new_apps_and_the_installer_outcome(UpdateInstallOutcome outcome, string? message)
+    {
+        var sheet = new AppSwitchedSheet
+        {
+            AppName = "MeldeTix Planner",
+            LicensedApps = [new LicensedApp { ProductName = "MeldeTix Designer" }, new LicensedApp { ProductName = "Power Tools" }],
+            OpenInstallerAsync = () => Task.FromResult(outcome),
+        };
+        var window = new Avalonia.Controls.Window { Content = sheet };
+        window.Show();
+        Assert.Equal("Your license is now for MeldeTix Designer and Power Tools", MeldeTix.UI.Controls.Sheet.GetSubtitle(sheet));
+
+        var button = sheet.FindControl<Avalonia.Controls.Button>("OpenInstallerButton")!;
+        button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var error = sheet.FindControl<MeldeTix.UI.Controls.Alert>("ErrorAlert")!;
+        Assert.Equal(message != null, error.IsVisible);
+        if (message != null) Assert.Contains(message, error.Message);
     }
 }
