@@ -67,6 +67,8 @@ public partial class MainWindow : FpWindow
 
         Add(CompanyButtons, "Save", () =>
         {
+            // The house style is saved by its own sheet; the page keeps that one.
+            _draft.Style = CompanyService.Company?.Style.Clone() ?? _draft.Style;
             CompanyService.Commit(_draft);
             CompanyLogos.Save();
             LoadCompany();
@@ -121,7 +123,7 @@ public partial class MainWindow : FpWindow
 
     private void LoadCompany()
     {
-        _draft = CompanyService.Company?.Clone() ?? CompanyService.Create("My company");
+        _draft = (CompanyService.Company ?? CompanyService.Create("My company")).Clone();
         CompanyFields.Load(_draft);
         CompanyLogos.Load();
         CompanyLabels.Load(_draft.Labels);
