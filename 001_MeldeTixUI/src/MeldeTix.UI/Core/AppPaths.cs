@@ -12,7 +12,7 @@ public static class AppPaths
     public static string SharedFolder
         => SharedFolderForTests ?? (OperatingSystem.IsMacOS()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", WindowsDisplayName)
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), WindowsDisplayName));
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), WindowsDisplayName));
     internal static string? SharedFolderForTests { get; set; }
     public static string AccountFolder => Path.Combine(SharedFolder, "Account");
     public static string DeviceIdPath => Path.Combine(AccountFolder, "device.id");
