@@ -113,6 +113,19 @@ public class TableTests
         Assert.Equal(["Gamma", "Beta", "Alpha"], Shown(next));
     }
 
+    [AvaloniaFact]
+    public void Clicking_a_plain_column_header_sorts_up_then_down()
+    {
+        var table = Table(Rows(), setup: t => t.DefaultSortBy = "Name");
+        var window = Show(table);
+        var size = table.InnerDataGrid!.GetVisualDescendants().OfType<DataGridColumnHeader>()
+            .Where(h => h.Bounds.Width > 0).OrderBy(h => h.Bounds.X).ElementAt(1);
+        Click(window, size);
+        Assert.Equal(["Gamma", "Beta", "Alpha"], Shown(table));
+        Click(window, size);
+        Assert.Equal(["Alpha", "Beta", "Gamma"], Shown(table));
+    }
+
     [AvaloniaTheory]
     [InlineData(DataTableFillMode.None, DataGridSelectionMode.Extended, "Name", "Pos 7", "Pos 7,Pos 8,Pos 9")]
     [InlineData(DataTableFillMode.Same, DataGridSelectionMode.Extended, "Name", "Pos 7", "Pos 7,Pos 7,Pos 7")]

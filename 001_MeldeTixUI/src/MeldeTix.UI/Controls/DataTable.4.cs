@@ -304,6 +304,9 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 
         foreach (var column in _dataGrid.Columns)
         {
+            // Een templatekolom heeft geen binding waarop de grid kan sorteren.
+            if (column is DataTableColumn { SortMemberPath: null or "" } bc && !string.IsNullOrEmpty(bc.BindingPath))
+                bc.SortMemberPath = bc.BindingPath;
             if (column is DataTableColumn tc
                 && !string.IsNullOrEmpty(tc.SortRule)
                 && SortingService.Instance.Get(tc.SortRule) is IComparer<object> cmp
