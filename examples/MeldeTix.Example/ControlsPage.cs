@@ -14,12 +14,16 @@ public sealed class ControlsPage : SettingsPage
     public sealed class Fixture : INotifyPropertyChanged
     {
         private bool _isChecked;
-        public string Name { get; set; } = "";
-        public string Code { get; set; } = "";
-        public int Size { get; set; }
+        private string _name = "", _code = "";
+        private int _size;
+        // Notifying, so the cells the table fills show their new values.
+        public string Name { get => _name; set { _name = value; Changed(nameof(Name)); } }
+        public string Code { get => _code; set { _code = value; Changed(nameof(Code)); } }
+        public int Size { get => _size; set { _size = value; Changed(nameof(Size)); } }
         public string Password { get; set; } = "";
-        public bool IsChecked { get => _isChecked; set { _isChecked = value; PropertyChanged?.Invoke(this, new(nameof(IsChecked))); } }
+        public bool IsChecked { get => _isChecked; set { _isChecked = value; Changed(nameof(IsChecked)); } }
         public event PropertyChangedEventHandler? PropertyChanged;
+        private void Changed(string name) => PropertyChanged?.Invoke(this, new(name));
     }
 
     private static ObservableCollection<Fixture> Fixtures() =>
