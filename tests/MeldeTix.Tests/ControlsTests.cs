@@ -1,4 +1,7 @@
 using Avalonia;
+using MeldeTix.UI.Interactions;
+using Avalonia.Input;
+using Avalonia.Headless;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
@@ -14,7 +17,7 @@ using MeldeTix.UI.Core;
 
 namespace MeldeTix.Tests;
 
-// U-theme: the library theme, the status controls, the Labeled* rows and the SettingsView section host.
+// U-theme: the library theme, the status controls, the Labeled* rows, the SettingsView section host, and the code input and popup toggle.
 public class ControlsTests
 {
     private static Window Open(Control content)
@@ -175,5 +178,48 @@ public class ControlsTests
         Assert.True(remove.IsChecked);
         Assert.False(keep.IsChecked);
         window.Close();
+    }
+
+    // G7 OtpInput, G9 PopupToggle: the code boxes of the licence pages and the chip popups of the tables.
+    [AvaloniaFact]
+    public void Otp_input_spreads_a_pasted_code_over_its_groups_and_reports_it_complete()
+    {
+        var otp = new OtpInput();
+        string? completed = null;
+        otp.CodeCompleted += (_, code) => completed = code;
+        Open(otp);
+
+        otp.SetCode("abcd-efgh");
+        Assert.False(otp.IsComplete);
+        Assert.Null(completed);
+
+        otp.SetCode("ABCDEFGHJKLMNPQR");
+        Assert.True(otp.IsComplete);
+        Assert.Equal("ABCD-EFGH-JKLM-NPQR", otp.Code);
+        Assert.Equal("ABCD-EFGH-JKLM-NPQR", completed);
+
+        otp.Clear();
+        Assert.Equal("", otp.Code);
+    }
+
+    [AvaloniaFact]
+    public void Popup_toggle_opens_on_click_and_closes_on_a_press_outside()
+    {
+        var button = new Button { Content = "Columns" };
+        var popup = new Popup { PlacementTarget = button, Child = new Border { Width = 100, Height = 50 } };
+        var states = new List<bool>();
+        var panel = new StackPanel { Children = { button, popup } };
+        var window = Open(panel);
+        PopupToggle.Attach(button, popup, states.Add, toggleOnClick: true);
+
+        button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(popup.IsOpen);
+
+        window.MouseDown(new Point(500, 250), MouseButton.Left);
+        window.MouseUp(new Point(500, 250), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(popup.IsOpen);
+        Assert.Equal([true, false], states);
     }
 }

@@ -43,7 +43,7 @@ public sealed class InstallerFixture : IDisposable
     public InstallerFixture()
     {
         Home = Directory.CreateTempSubdirectory("meldetix-installer-").FullName;
-        var port = FreePort();
+        var port = TestSupport.FreePort();
         _stubs = StubServer.Start($"http://127.0.0.1:{port}");
         var url = $"http://127.0.0.1:{port}";
         Set("HOME", Home);
@@ -70,16 +70,15 @@ public sealed class InstallerFixture : IDisposable
         {
             var code = "TEST-" + type.ToUpperInvariant();
             var now = DateTimeOffset.UtcNow;
-            var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new
+            var signed = TestSupport.Sign(new
             {
                 v = 1, typ = "license", kid = KeyId, code, productId = "*", type, products,
                 expiresAt = now.AddYears(1), deviceId = storage.GetOrCreateDeviceId(), iat = now, offlineUntil = now.AddDays(30),
-            }));
-            var signature = LicenseKey.SignData(Encoding.ASCII.GetBytes(payload), HashAlgorithmName.SHA256);
+            }, LicenseKey);
             storage.Save(new LicenseInfo
             {
                 Code = code, Name = "Test User", Email = "test@example.com", Type = type, Products = products,
-                Signed = payload + "." + Base64Url.EncodeToString(signature), ValidatedAt = DateTime.UtcNow,
+                Signed = signed, ValidatedAt = DateTime.UtcNow,
             });
         }
         LicenseService.Initialize(AppConfig.AppName, AppConfig.ProductId, AppConfig.LicenseApiBaseUrl, acceptAnyProduct: true);
@@ -99,12 +98,6 @@ public sealed class InstallerFixture : IDisposable
         Environment.SetEnvironmentVariable(name, value);
     }
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 }
 
 // I1-I15: the installer's start, licence, terms, products, installs, uninstalls, switch and self-update,

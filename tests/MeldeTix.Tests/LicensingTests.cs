@@ -22,21 +22,13 @@ public class LicensingTests
     private static readonly ECDsa TestKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private static readonly Lazy<string> StubUrl = new(() =>
     {
-        var url = "http://127.0.0.1:" + FreePort();
+        var url = "http://127.0.0.1:" + TestSupport.FreePort();
         StubServer.Start(url);
         return url;
     });
 
     static LicensingTests() => SignedToken.AddKeyForTests(Kid, Convert.ToBase64String(TestKey.ExportSubjectPublicKeyInfo()));
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private static LicenseStorage Storage => new(AppPaths.AccountFolder);
 
@@ -52,11 +44,7 @@ public class LicensingTests
         };
     }
 
-    private static string Sign(Dictionary<string, object?> claims, ECDsa? key = null)
-    {
-        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims));
-        return payload + "." + Base64Url.EncodeToString((key ?? TestKey).SignData(Encoding.ASCII.GetBytes(payload), HashAlgorithmName.SHA256));
-    }
+    private static string Sign(Dictionary<string, object?> claims, ECDsa? key = null) => TestSupport.Sign(claims, key ?? TestKey);
 
     /// <summary>A fresh account folder holding the licence signed with <paramref name="edit"/>ed claims; the service started on it.</summary>
     private static string Start(Action<Dictionary<string, object?>>? edit = null, string code = Code, DateTime? lastSeen = null,
@@ -178,7 +166,7 @@ public class LicensingTests
     [InlineData(Code, true, LicenseStatus.NetworkError)]
     public async Task A_typed_code_reaches_the_server_and_its_refusal_comes_back(string code, bool unreachable, LicenseStatus expected)
     {
-        Start(code: code, apiUrl: unreachable ? "http://127.0.0.1:" + FreePort() : null);
+        Start(code: code, apiUrl: unreachable ? "http://127.0.0.1:" + TestSupport.FreePort() : null);
 
         var result = await LicenseService.Instance.ValidateAsync(code, @explicit: true);
 

@@ -342,21 +342,11 @@ public class ServicesTests
             ["version"] = version, ["platform"] = platform ?? UpdateManifest.CurrentPlatform,
             ["sha256"] = sha256 ?? HashOf("installer"), ["size"] = size, ["iat"] = DateTimeOffset.UtcNow,
         };
-        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims));
-        var signature = (key ?? SigningKey).SignData(Encoding.ASCII.GetBytes(payload), HashAlgorithmName.SHA256);
-        return payload + "." + Base64Url.EncodeToString(signature);
+        return TestSupport.Sign(claims, key ?? SigningKey);
     }
 
-    private static string ClosedUrl() => $"http://127.0.0.1:{FreePort()}/reports";
+    private static string ClosedUrl() => $"http://127.0.0.1:{TestSupport.FreePort()}/reports";
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private static async Task WaitUntil(Func<bool> condition)
     {
@@ -375,7 +365,7 @@ public class ServicesTests
 
         public Receiver(string reply = "{}")
         {
-            Url = $"http://127.0.0.1:{FreePort()}/receiver";
+            Url = $"http://127.0.0.1:{TestSupport.FreePort()}/receiver";
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             _ = Task.Run(async () =>

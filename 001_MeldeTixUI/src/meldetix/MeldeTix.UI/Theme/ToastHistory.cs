@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
 using MeldeTix.UI.Core;
@@ -107,33 +106,13 @@ public static class ToastHistory
 
     private static List<ToastHistoryEntry> Entries => s_entries ??= Load();
 
-    private static List<ToastHistoryEntry> Load()
-    {
-        try
-        {
-            if (FilePath is { } path && File.Exists(path))
-                return JsonSerializer.Deserialize<List<ToastHistoryEntry>>(File.ReadAllText(path)) ?? [];
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-            PackageLog.Warn("Toasts", $"Could not read the notifications: {ex.Message}");
-        }
-        return [];
-    }
+    private static List<ToastHistoryEntry> Load() =>
+        FilePath is { } path ? new JsonStore<List<ToastHistoryEntry>>(path).Load() : [];
 
     private static void Save()
     {
-        if (FilePath is not { } path)
-            return;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            AtomicFile.WriteAllText(path, JsonSerializer.Serialize(s_entries));
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            PackageLog.Warn("Toasts", $"Could not save the notifications: {ex.Message}");
-        }
+        if (FilePath is { } path)
+            new JsonStore<List<ToastHistoryEntry>>(path).Save(s_entries!);
     }
 }
 
