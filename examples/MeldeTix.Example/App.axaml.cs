@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Markup.Xaml;
 using MeldeTix.Licensing;
+using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
 using MeldeTix.UI.Core.Updates;
 using MeldeTix.UI.Tracking;
@@ -26,6 +27,12 @@ public partial class App : Application
         LicenseService.Initialize(AppInfo.AppName, ProductId, Setting("MELDETIX_LICENSE_API", "http://localhost:5180/license"),
             requireLicense: RequireLicense);
         UpdateService.Initialize(Setting("MELDETIX_INSTALLER_API", "http://localhost:5180/installer"), ProductId, AppInfo.IsBeta);
+        // The first-run setup, its "Run setup again", and the consent it asks; the house style's preview.
+        OnboardingService.IsEnabled = true;
+        OnboardingService.RegisterConsent(new OnboardingConsent("share-training-data", "Share training data",
+            "Let MeldeTix learn from how you use the app, anonymously",
+            () => PreferencesService.Preferences.ShareTrainingData, answer => PreferencesService.Preferences.ShareTrainingData = answer));
+        CompanyService.PreviewFactory = () => new CompanyPreview();
         AvaloniaXamlLoader.Load(this);
         AppMenu.Prepare(this);
     }

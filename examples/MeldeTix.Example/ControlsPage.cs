@@ -43,7 +43,7 @@ public sealed class ControlsPage : SettingsPage
         table.Columns.Add(new DataTableColumn { Header = "Name", BindingPath = "Name", IsReadOnly = false, SortRule = "Natural", CanUserSort = true, Width = new DataGridLength(160) });
         table.Columns.Add(new DataTableColumn { Header = "Code", BindingPath = "Code", IsReadOnly = false, CanUserSort = true, Width = new DataGridLength(120) });
         table.Columns.Add(new DataTableColumn { Header = "Size", BindingPath = "Size", IsReadOnly = false, DigitsOnly = true, CanUserSort = true, Width = new DataGridLength(100) });
-        table.Columns.Add(new DataTablePasswordColumn { Header = "Password", BindingPath = "Password", Width = new DataGridLength(120) });
+        table.Columns.Add(new DataTablePasswordColumn { Header = "Password", BindingPath = "Password", IsReadOnly = false, Width = new DataGridLength(120) });
         Children.Add(new SectionHeader { Title = "DataTable", Subtitle = "Sort, search, hide columns, resize, tick, edit and fill", Content = table });
 
         ListBox List(string title, IEnumerable<Fixture> items)

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using MeldeTix.Licensing;
@@ -65,11 +66,11 @@ public partial class MainWindow : FpWindow
             SheetService.Instance.ShowSheet(sheet).Dismissible().Show();
         });
 
-        Add(CompanyButtons, "Save", () =>
+        Add(CompanyButtons, "Save", async () =>
         {
-            // The house style is saved by its own sheet; the page keeps that one.
-            _draft.Style = CompanyService.Company?.Style.Clone() ?? _draft.Style;
-            CompanyService.Commit(_draft);
+            CompanyProfile draft = WithSavedStyle();
+            // Off the UI thread: saving over somebody's later save asks on it first.
+            await Task.Run(() => CompanyService.Commit(draft));
             CompanyLogos.Save();
             LoadCompany();
             MeldeTixApp.ToastManager.CreateToast("Company saved").ShowSuccess();
@@ -77,19 +78,30 @@ public partial class MainWindow : FpWindow
         Add(CompanyButtons, "House style", () => CompanyStyleSheet.Show(CompanyButtons));
         Add(CompanyButtons, "Export", async () =>
         {
-            if (await FilePicker.SaveFileAsync(this, "Export company") is { } path) CompanyService.ExportFile(_draft, path);
+            if (await FilePicker.SaveFileAsync(this, "Export company") is { } path) CompanyService.ExportFile(WithSavedStyle(), path);
         });
         Add(CompanyButtons, "Import", async () =>
         {
             if (await FilePicker.OpenFileAsync(this, "Import company") is not { } path) return;
-            CompanyService.Commit(CompanyService.ImportFile(path));
-            LoadCompany();
+            try
+            {
+                // Into the page's draft: the company being edited keeps its id and place, and Save commits it.
+                CompanyProfile imported = CompanyService.ImportFile(path);
+                (imported.Id, imported.CreatedAt) = (_draft.Id, _draft.CreatedAt);
+                // A file without a logo clears the one stored.
+                imported.PendingLogo ??= "";
+                imported.PendingSquareLogo ??= "";
+                ShowCompany(imported);
+            }
+            catch (Exception e) when (e is JsonException or InvalidDataException)
+            {
+                MeldeTixApp.ToastManager.CreateToast("Not imported").WithContent("This file is not a company profile file.").ShowError();
+            }
         });
         ApplyWorkgroup.Click += async (_, _) =>
         {
             if (WorkgroupHost.Content is WorkgroupLocationView view && await view.ApplyAsync()) LoadWorkgroup();
         };
-        LoadCompany();
         LoadWorkgroup();
 
         ShortcutService.Instance.Register("Ctrl+Shift+B", "Report a bug", ShowBugReport, alwaysActive: true);
@@ -103,8 +115,14 @@ public partial class MainWindow : FpWindow
         WindowLifecycle.StartupSheetsCallback = async _ =>
         {
             await OnboardingService.ShowIfNeededAsync();
+            // The preferences loaded before the setup show what it saved and copied; the company page loads after it,
+            // on the open window, where the edit lock can say who else is editing.
+            Preferences.Load();
+            LoadCompany();
             if (App.RequireLicense) await LicenseService.Instance.ShowAsync();
             else await LicenseService.Instance.VerifyOnStartupAsync();
+            if (await UpdateService.RunStartupCheckAsync() is not null) UpdateFlow.ShowUpdateSheet();
+            Updates.Load();
         };
         // Preferences are kept when the window closes.
         Closing += (_, _) =>
@@ -112,6 +130,7 @@ public partial class MainWindow : FpWindow
             Preferences.Save();
             PreferencesService.Save();
         };
+        Closed += (_, _) => _companyEdit.End();
         Loaded += (_, _) =>
         {
             CrashReporter.NotifyIfCrashed();
@@ -121,14 +140,31 @@ public partial class MainWindow : FpWindow
 
     private CompanyProfile _draft = null!;
 
+    // Others on the workgroup see who has the company open, and a save over their later one asks first.
+    private readonly ItemEditTracker _companyEdit = new(() => CompanyService.Store, "company");
+
     private void LoadCompany()
     {
-        _draft = (CompanyService.Company ?? CompanyService.Create("My company")).Clone();
-        CompanyFields.Load(_draft);
+        // With no company yet, the page edits a draft that Save commits; the first-run setup still asks for one.
+        ShowCompany(CompanyService.Company?.Clone() ?? new CompanyProfile { Name = "My company" });
+        _companyEdit.Begin(CompanyService.Company?.Id);
         CompanyLogos.Load();
+    }
+
+    private void ShowCompany(CompanyProfile draft)
+    {
+        _draft = draft;
+        CompanyFields.Load(_draft);
         CompanyLabels.Load(_draft.Labels);
         CompanyFieldNames.Load(_draft.FieldMap);
         CompanyPrepare.Load(_draft.Prepare);
+    }
+
+    // The house style is saved by its own sheet; the page keeps that one.
+    private CompanyProfile WithSavedStyle()
+    {
+        _draft.Style = CompanyService.Company?.Style.Clone() ?? _draft.Style;
+        return _draft;
     }
 
     // The view fills its list once, so a new one is made after each change.

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
 using MeldeTix.UI.Interactions;
@@ -8,7 +9,7 @@ using MeldeTix.UI.Models;
 
 namespace MeldeTix.Tests;
 
-// C1, C2, C5, C7: company profiles and their file, a picked logo, the label rules, the power margin.
+// C1, C2, C3, C5, C7: company profiles and their file, a picked logo, the house style preview, the label rules, the power margin.
 public class CompanyTests
 {
     public CompanyTests() => TestData.Reset();
@@ -71,6 +72,37 @@ public class CompanyTests
         Assert.Equal(logo, draft.PendingLogoSource);
         Assert.StartsWith("#C", draft.AccentColor);
         Assert.Equal(CompanyService.SuggestColors(draft.PendingLogo!)[0], draft.AccentColor);
+    }
+
+    // C3: the house style sheet draws the preview the app hands in, on the page picked, and opens it larger.
+    [AvaloniaFact]
+    public void House_style_sheet_shows_the_apps_preview_and_opens_the_larger_one()
+    {
+        CompanyService.Create("Preview Co");
+        var shown = new List<(string, CompanyPreviewPage)>();
+        CompanyService.PreviewFactory = () => new Preview(shown);
+        var window = OverlayTests.Host();
+        try
+        {
+            var name = CompanyService.Company!.Name;
+            CompanyStyleSheet.Show();
+            Assert.Equal((name, CompanyPreviewPage.List), shown[^1]);
+            OverlayTests.Click(window, "Plot");
+            Assert.Equal((name, CompanyPreviewPage.Plot), shown[^1]);
+            OverlayTests.Click(window, "Larger preview");
+            Assert.Single(window.GetVisualDescendants().OfType<CompanyPreviewSheet>());
+        }
+        finally
+        {
+            window.Close();
+            CompanyService.PreviewFactory = null;
+        }
+    }
+
+    private sealed class Preview(List<(string, CompanyPreviewPage)> shown) : ICompanyStylePreview
+    {
+        public Control View { get; } = new Border();
+        public void Show(CompanyProfile profile, CompanyPreviewPage page) => shown.Add((profile.Name, page));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
@@ -313,6 +314,30 @@ public class ServicesTests
         vm.Next();
         Assert.True(last.Saved);
         Assert.True(completed);
+    }
+
+    [AvaloniaFact]
+    public void First_run_setup_asks_for_the_company_while_there_is_none_and_a_consent_until_it_is_answered()
+    {
+        TestData.Reset();
+        LibraryLocation.CreateWorkgroup(TestData.NewFolder(), "Fresh", WorkgroupParts.None, AppPaths.LocalWorkgroupFolder);
+        bool? shared = null;
+        OnboardingService.RegisterConsent(new("test-data", "Share test data", "", () => shared, answer => shared = answer));
+        try
+        {
+            var steps = OnboardingService.PendingSteps();
+            var company = Assert.IsType<CompanySetupStep>(steps.Single(s => s.Key == OnboardingFlow.CompanyKey));
+            var privacy = steps.OfType<SetupStep>().Single().Rows.OfType<PrivacyRow>().Single();
+
+            ((CompanySetupView)company.CreateContent()).Draft.Name = "Fresh Co";
+            company.Save();
+            ((StackPanel)privacy.CreateControl()).Children.OfType<LabeledToggleSwitch>().Single(t => t.Title == "Share test data").IsChecked = true;
+            privacy.Save();
+
+            Assert.Equal(("Fresh Co", true), (CompanyService.Company?.Name, shared));
+            Assert.True(company.IsDone && privacy.IsDone);
+        }
+        finally { TestData.Reset(); }
     }
 
     // ---- helpers ----
