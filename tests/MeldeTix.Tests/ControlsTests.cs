@@ -14,13 +14,15 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
+using MeldeTix.UI.Theme;
+using MeldeTix.UI.Tracking;
 
 namespace MeldeTix.Tests;
 
 // U-theme: the library theme, the status controls, the Labeled* rows, the SettingsView section host, and the code input and popup toggle.
 public class ControlsTests
 {
-    private static Window Open(Control content)
+    internal static Window Open(Control content)
     {
         var window = new Window { Width = 900, Height = 600, Content = content };
         window.Show();
@@ -221,5 +223,52 @@ public class ControlsTests
         Dispatcher.UIThread.RunJobs();
         Assert.False(popup.IsOpen);
         Assert.Equal([true, false], states);
+    }
+
+    // U9: XAML sets an item's Header and InputGesture after it joined the window; a submenu item has no top level of its own.
+    [AvaloniaFact]
+    public void Menu_item_shortcuts_run_their_item_once_with_its_toast_unless_toasts_are_off()
+    {
+        TestData.Reset();
+        var save = new FpMenuItem();
+        var refresh = new FpMenuItem();
+        var window = new FpWindow { SaveWindowBounds = false, Content = new Menu { Items = { new FpMenuItem { Header = "Tools", Items = { save } }, refresh } } };
+        window.Show();
+        (save.Header, save.InputGesture, refresh.Header, refresh.InputGesture) = ("Save", KeyGesture.Parse("Ctrl+S"), "Refresh", KeyGesture.Parse("F5"));
+        var ran = new List<object?>();
+        save.Click += (_, _) => ran.Add(save.Header);
+        refresh.Click += (_, _) => ran.Add(refresh.Header);
+
+        window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+        window.KeyPressQwerty(PhysicalKey.F5, RawInputModifiers.None);
+        Assert.Equal(["Save", "Refresh"], ran);
+        Assert.Equal("Refresh action triggered", ToastHistory.Recent[0].ContentLine);
+        Assert.Equal("Save action triggered", ToastHistory.Recent[1].ContentLine);
+
+        PreferencesService.Preferences.ShowShortcutToast = false;
+        window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+        PreferencesService.Preferences.ShowShortcutToast = true;
+        Assert.Equal(3, ran.Count);
+        Assert.Equal("Refresh action triggered", ToastHistory.Recent[0].ContentLine);
+        window.Close();
+    }
+
+    // U9: the Notifications page deletes the selected entry on the Delete key, as its context menu's Delete shows.
+    [AvaloniaFact]
+    public void Notifications_delete_the_selected_entry_on_the_Delete_key()
+    {
+        TestData.Reset();
+        MeldeTixApp.ToastManager.CreateToast("Kept").ShowSuccess();
+        MeldeTixApp.ToastManager.CreateToast("Gone").ShowSuccess();
+        var window = new FpWindow { SaveWindowBounds = false, Content = new NotificationsHistoryControl() };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var gone = window.GetVisualDescendants().OfType<MeldeTix.UI.Controls.ListBoxItem>().First(i => ((ToastHistoryEntry)i.DataContext!).Title == "Gone");
+
+        TableTests.Click(window, gone);
+        window.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
+        Assert.DoesNotContain(ToastHistory.Recent, e => e.Title == "Gone");
+        Assert.Contains(ToastHistory.Recent, e => e.Title == "Kept");
+        window.Close();
     }
 }

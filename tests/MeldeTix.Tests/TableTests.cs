@@ -86,7 +86,7 @@ public class TableTests
     private static T Part<T>(TemplatedControl control, string name) where T : Control =>
         control.GetVisualDescendants().OfType<T>().First(c => c.Name == name && c.TemplatedParent == control);
 
-    private static void Click(Window window, Control target, RawInputModifiers modifiers = RawInputModifiers.None)
+    internal static void Click(Window window, Control target, RawInputModifiers modifiers = RawInputModifiers.None)
     {
         var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
         window.MouseDown(point, MouseButton.Left, modifiers);

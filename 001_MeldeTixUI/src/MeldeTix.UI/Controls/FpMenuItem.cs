@@ -85,6 +85,24 @@ public class FpMenuItem : MenuItem
         ShowToastProperty.Changed.AddClassHandler<FpMenuItem>(OnShowToastChanged);
         IsCheckedProperty.Changed.AddClassHandler<FpMenuItem>(OnIsCheckedChanged);
         GestureHintProperty.Changed.AddClassHandler<FpMenuItem>(OnGestureHintChanged);
+        HeaderProperty.Changed.AddClassHandler<FpMenuItem>(OnShortcutChanged);
+        InputGestureProperty.Changed.AddClassHandler<FpMenuItem>(OnShortcutChanged);
+    }
+
+    // XAML sets Header and InputGesture after the item has joined the tree: register them when they
+    // arrive, dropping the gesture they replace.
+    private static void OnShortcutChanged(FpMenuItem item, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (!((ILogical)item).IsAttachedToLogicalTree)
+        {
+            return;
+        }
+
+        if (e.OldValue is KeyGesture old)
+        {
+            ShortcutService.Instance.Unregister(GestureToString(old), item);
+        }
+        item.RegisterShortcut();
     }
 
     private static void OnGestureHintChanged(FpMenuItem item, AvaloniaPropertyChangedEventArgs e)

@@ -48,6 +48,8 @@ public partial class NotificationsHistoryControl : UserControl, IPreferenceSecti
 
         NotificationsList.ItemsSource = _items;
         NotificationsList.ItemContextRequested += OnNotificationItemContextRequested;
+        // The Delete key deletes the selected entry, as the context menu's Delete (which shows that key) does.
+        NotificationsList.ItemDeleteRequested += (_, e) => { if (e.Item is ToastHistoryEntry entry) { ToastHistory.Remove(entry); Load(); } };
 
         Loaded += (_, _) => Load();
 

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using MeldeTix.UI.Controls;
 using System;
@@ -211,13 +212,14 @@ public sealed class ShortcutService
     /// Sneltoetsen met <c>alwaysActive</c> gelden altijd. Sneltoetsen zonder eigenaar gelden alleen
     /// als er geen sheet of dialoog open staat. Sneltoetsen met eigenaar gelden alleen in het venster
     /// van hun eigenaar, en bij een open sheet of dialoog alleen als de eigenaar in de focusketen zit.
+    /// Dat is het venster waar de eigenaar logisch bij hoort: een item in een submenu heeft er zelf geen.
     /// </summary>
     private static bool IsInScope(ShortcutDefinition def, KeyScope scope)
     {
         if (def.AlwaysActive) return true;
         if (def.Owner == null) return !scope.ModalOpen;
         if (scope.Window != null
-            && TopLevel.GetTopLevel(def.Owner) != TopLevel.GetTopLevel(scope.Window))
+            && def.Owner.FindLogicalAncestorOfType<TopLevel>(true) != TopLevel.GetTopLevel(scope.Window))
             return false;
         return !scope.ModalOpen || scope.FocusChain.Any(v => ReferenceEquals(v, def.Owner));
     }
