@@ -1,10 +1,12 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
 using MeldeTix.UI.Interactions;
 using MeldeTix.UI.Models;
+using ListBoxItem = MeldeTix.UI.Controls.ListBoxItem;
 
 namespace MeldeTix.Tests;
 
@@ -71,6 +73,24 @@ public class CompanyTests
         Assert.Equal(logo, draft.PendingLogoSource);
         Assert.StartsWith("#C", draft.AccentColor);
         Assert.Equal(CompanyService.SuggestColors(draft.PendingLogo!)[0], draft.AccentColor);
+    }
+
+    [AvaloniaFact]
+    public void Clicking_a_saved_legend_opens_it_and_clicking_a_row_shows_its_colours()
+    {
+        var saved = new CompanyLabels { Legends = { new() { Name = "Front" }, new() { Name = "Back", Rows = CompanyLabels.NewRows() } } };
+        var view = new CompanyLabelsView();
+        view.Load(JsonSerializer.Deserialize<CompanyLabels>(JsonSerializer.Serialize(saved))!);   // as read back after a restart
+        var window = ControlsTests.Open(view);
+        ListBoxItem Row<T>(string list, Func<T, bool> match) => view.FindControl<Control>(list)!
+            .GetVisualDescendants().OfType<ListBoxItem>().First(i => i.DataContext is T row && match(row));
+
+        TableTests.Click(window, Row<CompanyLegendRow>("LegendList", r => r.Legend.Name == "Back"));
+        Assert.Equal("Back", view.FindControl<TextBox>("NameBox")!.Text);
+        var circuit = Row<CompanyLegendRowItem>("FieldList", r => r.Row.Fields.Contains("CircuitName"));
+        TableTests.Click(window, circuit);
+        Assert.Equal(((CompanyLegendRowItem)circuit.DataContext!).Title, view.FindControl<TextBlock>("ColorTitle")!.Text);
+        window.Close();
     }
 
     [Fact]
