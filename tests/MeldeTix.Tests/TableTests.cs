@@ -253,6 +253,22 @@ public class TableTests
         Assert.Equal(0, table.CheckedCount);
     }
 
+    [AvaloniaFact]
+    public void The_tick_all_box_shows_whole_in_its_header_and_ticks_every_row()
+    {
+        var rows = Rows();
+        var table = Table(rows, setup: t => { t.ShowCheckboxColumn = true; t.CheckboxBinding = nameof(Row.IsChecked); });
+        var window = Show(table);
+        var boxes = table.InnerDataGrid!.GetVisualDescendants().OfType<CheckBox>().ToList();
+        var all = boxes.Single(b => b.FindAncestorOfType<DataGridColumnHeader>() != null);
+        var first = boxes.First(b => b != all);
+
+        Assert.Equal(first.Bounds.Size, all.Bounds.Size);   // as large as a row's box, right above it
+        Assert.Equal(first.TranslatePoint(default, window)!.Value.X, all.TranslatePoint(default, window)!.Value.X, 1.0);
+        Click(window, all);
+        Assert.All(rows, r => Assert.True(r.IsChecked));
+    }
+
     [AvaloniaTheory]
     [InlineData("a", "")]
     [InlineData("7", "7")]

@@ -126,7 +126,8 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         }
     }
 
-    // Markeert de laatste zichtbare kolom (header en cellen) met de class `last-column`.
+    // Markeert de laatste zichtbare kolom (header en cellen) met de class `last-column`, en de
+    // header met het alles-aanvinken-vakje met `checkbox-column`.
     // Hangt aan LayoutUpdated van de grid zelf, zodat opnieuw aangemaakte headers
     // bij elke layout-pass meegenomen worden.
     private void AttachLastColumnHeaderMarker()
@@ -156,7 +157,10 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
                 newLast = col;
         }
         foreach (var child in _cachedHeadersPresenter.Children.OfType<DataGridColumnHeader>())
+        {
             child.Classes.Set("last-column", newLast?.Header != null && child.Content == newLast.Header);
+            child.Classes.Set("checkbox-column", child.Content != null && child.Content == _selectAllCheckBox);
+        }
         if (newLast != _lastCellMarked)
         {
             _lastCellMarked?.CellStyleClasses.Remove("last-column");
