@@ -49,7 +49,7 @@ public partial class NotificationsHistoryControl : UserControl, IPreferenceSecti
         NotificationsList.ItemsSource = _items;
         NotificationsList.ItemContextRequested += OnNotificationItemContextRequested;
         // The Delete key deletes the selected entry, as the context menu's Delete (which shows that key) does.
-        NotificationsList.ItemDeleteRequested += (_, e) => { if (e.Item is ToastHistoryEntry entry) { ToastHistory.Remove(entry); Load(); } };
+        NotificationsList.ItemDeleteRequested += (_, e) => Delete(e.Item);
 
         Loaded += (_, _) => Load();
 
@@ -103,9 +103,11 @@ public partial class NotificationsHistoryControl : UserControl, IPreferenceSecti
             ToastActionRegistry.Resolve(entry.ActionKey)?.Invoke();
     }
 
-    void OnContextDeleteClick(object? sender, RoutedEventArgs e)
+    void OnContextDeleteClick(object? sender, RoutedEventArgs e) => Delete(NotificationsList.ContextRequestedItem);
+
+    void Delete(object? item)
     {
-        if (NotificationsList.ContextRequestedItem is not ToastHistoryEntry entry)
+        if (item is not ToastHistoryEntry entry)
             return;
         ToastHistory.Remove(entry);
         Load();
