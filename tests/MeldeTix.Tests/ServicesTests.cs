@@ -337,7 +337,11 @@ public class ServicesTests
             Assert.Equal(("Fresh Co", true), (CompanyService.Company?.Name, shared));
             Assert.True(company.IsDone && privacy.IsDone);
         }
-        finally { TestData.Reset(); }
+        finally
+        {
+            LibraryLocation.Forget(LibraryLocation.WorkgroupFolder);
+            TestData.Reset();
+        }
     }
 
     // ---- helpers ----
