@@ -91,7 +91,7 @@ public partial class MainWindow : FpWindow
                 // A file without a logo clears the one stored.
                 imported.PendingLogo ??= "";
                 imported.PendingSquareLogo ??= "";
-                ShowCompany(imported);
+                ShowCompany(imported, styleImported: true);
             }
             catch (Exception e) when (e is JsonException or InvalidDataException)
             {
@@ -151,19 +151,22 @@ public partial class MainWindow : FpWindow
         CompanyLogos.Load();
     }
 
-    private void ShowCompany(CompanyProfile draft)
+    private void ShowCompany(CompanyProfile draft, bool styleImported = false)
     {
         _draft = draft;
+        _styleImported = styleImported;
         CompanyFields.Load(_draft);
         CompanyLabels.Load(_draft.Labels);
         CompanyFieldNames.Load(_draft.FieldMap);
         CompanyPrepare.Load(_draft.Prepare);
     }
 
-    // The house style is saved by its own sheet; the page keeps that one.
+    // The house style is saved by its own sheet; the page keeps that one, unless a file was imported.
+    private bool _styleImported;
+
     private CompanyProfile WithSavedStyle()
     {
-        _draft.Style = CompanyService.Company?.Style.Clone() ?? _draft.Style;
+        if (!_styleImported) _draft.Style = CompanyService.Company?.Style.Clone() ?? _draft.Style;
         return _draft;
     }
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
@@ -97,6 +98,45 @@ public class CompanyTests
         {
             window.Close();
             CompanyService.PreviewFactory = null;
+        }
+    }
+
+    // C3, C12: saving the house style over somebody's later save asks on the UI thread, which runs on while the save waits.
+    [AvaloniaFact]
+    public void The_house_style_sheet_saved_over_a_later_save_asks_and_keeps_mine()
+    {
+        CompanyService.Create("Style Co");
+        var company = CompanyService.Company!;
+        var window = OverlayTests.Host();
+        var resolver = ItemStore.ConflictResolver;
+        string? askedAbout = null;
+        ItemStore.ConflictResolver = conflict =>
+        {
+            askedAbout = conflict.Id;
+            var asked = ItemConflictDialog.AskAsync(conflict);
+            Dispatcher.UIThread.Post(() => OverlayTests.Click(window, "Keep mine"), DispatcherPriority.Background);
+            return asked.WaitAsync(TimeSpan.FromSeconds(10));   // a blocked UI thread fails here rather than hanging
+        };
+        try
+        {
+            CompanyStyleSheet.Show();
+            OverlayTests.Settle(window);
+            window.GetVisualDescendants().OfType<LabeledToggleSwitch>().First(t => t.Name == "FrameToggle").IsChecked = !company.Style.FrameOnLists;
+            var theirs = company.Clone();
+            theirs.Name = "Style Co, renamed";
+            File.WriteAllText(Path.Combine(CompanyService.Store.Folder, company.Id + CompanyService.StoreExtension), JsonSerializer.Serialize(theirs));
+
+            OverlayTests.Click(window, "Save");
+
+            var stored = JsonSerializer.Deserialize<CompanyProfile>(
+                File.ReadAllText(Path.Combine(CompanyService.Store.Folder, company.Id + CompanyService.StoreExtension)))!;
+            Assert.Equal((company.Id, !company.Style.FrameOnLists), (askedAbout, stored.Style.FrameOnLists));
+            Assert.False(DialogService.Instance.HasOpenDialog);
+        }
+        finally
+        {
+            ItemStore.ConflictResolver = resolver;
+            window.Close();
         }
     }
 

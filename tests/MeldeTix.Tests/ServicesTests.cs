@@ -7,6 +7,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Threading;
 using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
 using MeldeTix.UI.Core.Updates;
@@ -329,7 +330,9 @@ public class ServicesTests
             var company = Assert.IsType<CompanySetupStep>(steps.Single(s => s.Key == OnboardingFlow.CompanyKey));
             var privacy = steps.OfType<SetupStep>().Single().Rows.OfType<PrivacyRow>().Single();
 
-            ((CompanySetupView)company.CreateContent()).Draft.Name = "Fresh Co";
+            var view = (CompanySetupView)company.CreateContent();
+            Dispatcher.UIThread.RunJobs();   // the name box has taken the draft's name, as on screen, before it is typed over
+            view.Draft.Name = "Fresh Co";
             company.Save();
             ((StackPanel)privacy.CreateControl()).Children.OfType<LabeledToggleSwitch>().Single(t => t.Title == "Share test data").IsChecked = true;
             privacy.Save();

@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Platform;
+using Avalonia.Threading;
 using Avalonia.Media.Imaging;
 using MeldeTix.UI.Tracking;
 
@@ -389,7 +390,7 @@ public static class CompanyService
     {
         ItemStore<CompanyProfile, string> store = Store;
         CompanyProfile? before = Profiles.FirstOrDefault(p => p.Id == draft.Id);
-        Task.Run(async () =>
+        Task save = Task.Run(async () =>
         {
             CompanyProfile profile = draft.Clone();
             profile.PendingLogo = null;
@@ -405,7 +406,15 @@ public static class CompanyService
             {
                 await store.SaveManyAsync([profile]).ConfigureAwait(false);
             }
-        }).GetAwaiter().GetResult();
+        });
+        // On the UI thread it runs on meanwhile, so the store's conflict question can be answered there.
+        if (Dispatcher.UIThread.CheckAccess() && Dispatcher.UIThread.SupportsRunLoops)
+        {
+            var frame = new DispatcherFrame();
+            save.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            Dispatcher.UIThread.PushFrame(frame);
+        }
+        save.GetAwaiter().GetResult();
         lock (_gate) _profiles = null;
         Changed?.Invoke();
     }
