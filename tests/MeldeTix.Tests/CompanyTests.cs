@@ -1,5 +1,7 @@
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -108,13 +110,20 @@ public class CompanyTests
         CompanyService.Create("Style Co");
         var company = CompanyService.Company!;
         var window = OverlayTests.Host();
+        void Press(string text)   // with the mouse, as a person does: moved onto the button, then clicked
+        {
+            OverlayTests.Settle(window);
+            var button = window.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.Content as string == text);
+            window.MouseMove(button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value);
+            TableTests.Click(window, button);
+        }
         var resolver = ItemStore.ConflictResolver;
         string? askedAbout = null;
         ItemStore.ConflictResolver = conflict =>
         {
             askedAbout = conflict.Id;
             var asked = ItemConflictDialog.AskAsync(conflict);
-            Dispatcher.UIThread.Post(() => OverlayTests.Click(window, "Keep mine"), DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(() => Press("Keep mine"), DispatcherPriority.Background);
             return asked.WaitAsync(TimeSpan.FromSeconds(10));   // a blocked UI thread fails here rather than hanging
         };
         try
@@ -126,7 +135,7 @@ public class CompanyTests
             theirs.Name = "Style Co, renamed";
             File.WriteAllText(Path.Combine(CompanyService.Store.Folder, company.Id + CompanyService.StoreExtension), JsonSerializer.Serialize(theirs));
 
-            OverlayTests.Click(window, "Save");
+            Press("Save");
 
             var stored = JsonSerializer.Deserialize<CompanyProfile>(
                 File.ReadAllText(Path.Combine(CompanyService.Store.Folder, company.Id + CompanyService.StoreExtension)))!;
