@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using MeldeTix.Licensing;
 using MeldeTix.UI.Controls;
 using MeldeTix.UI.Core;
@@ -73,6 +74,7 @@ public partial class MainWindow : FpWindow
             await Task.Run(() => CompanyService.Commit(draft));
             CompanyLogos.Save();
             LoadCompany();
+            CompanyLogos.Load();
             MeldeTixApp.ToastManager.CreateToast("Company saved").ShowSuccess();
         });
         Add(CompanyButtons, "House style", () => CompanyStyleSheet.Show(CompanyButtons));
@@ -119,6 +121,7 @@ public partial class MainWindow : FpWindow
             // on the open window, where the edit lock can say who else is editing.
             Preferences.Load();
             LoadCompany();
+            CompanyLogos.Load();
             if (App.RequireLicense) await LicenseService.Instance.ShowAsync();
             else await LicenseService.Instance.VerifyOnStartupAsync();
             if (await UpdateService.RunStartupCheckAsync() is not null) UpdateFlow.ShowUpdateSheet();
@@ -131,6 +134,11 @@ public partial class MainWindow : FpWindow
             PreferencesService.Save();
         };
         Closed += (_, _) => _companyEdit.End();
+        // A company saved elsewhere (the house style sheet, the setup, another user) shows here while the page has no edits of its own.
+        CompanyService.Changed += () => Dispatcher.UIThread.Post(() =>
+        {
+            if (_loaded is not null && !_styleImported && Snapshot() == _loaded) LoadCompany();
+        });
         Loaded += (_, _) =>
         {
             CrashReporter.NotifyIfCrashed();
@@ -147,9 +155,16 @@ public partial class MainWindow : FpWindow
     {
         // With no company yet, the page edits a draft that Save commits; the first-run setup still asks for one.
         ShowCompany(CompanyService.Company?.Clone() ?? new CompanyProfile { Name = "My company" });
+        _loaded = Snapshot();
+        // Begun again, so the version a save is checked against is the one the page shows.
+        _companyEdit.End();
         _companyEdit.Begin(CompanyService.Company?.Id);
-        CompanyLogos.Load();
     }
+
+    // The draft as the page loaded it, to tell whether it has edits of its own.
+    private string? _loaded;
+
+    private string Snapshot() => JsonSerializer.Serialize(new { _draft, _draft.PendingLogo, _draft.PendingSquareLogo });
 
     private void ShowCompany(CompanyProfile draft, bool styleImported = false)
     {

@@ -116,7 +116,6 @@ public class DataTests
         var (mine, theirs) = (Store(kind), Store(kind));
         As("Alice");
         await mine.SaveManyAsync([new Note("n", "first")]);
-        mine.TryBeginEdit("n");   // Alice has it open meanwhile
         As("Bob");
         await theirs.InitializeAsync();
         await theirs.SaveManyAsync([new Note("n", "theirs, later")]);
@@ -139,7 +138,6 @@ public class DataTests
         finally
         {
             ItemStore.ConflictResolver = resolver;
-            mine.EndEdit("n");
         }
     }
 

@@ -136,13 +136,7 @@ public class ItemStore<TItem, TKey> : ItemStore
                 ReadText(Path.Combine(folder, SavedFolder, name)) ?? string.Empty,
                 File.GetLastWriteTimeUtc(path), CanKeepBoth: false);
             if (await ConflictResolver(conflict).ConfigureAwait(false) != ItemConflictChoice.KeepMine)
-            {
-                // Theirs is what the editor goes on from: a save on top of it asks only when somebody saved again.
-                var changed = Scan();
-                lock (_gate)
-                    if (_opened.ContainsKey(name) && _items.TryGetValue(name, out var theirs)) _opened[name] = theirs.Stamp;
-                return changed;
-            }
+                return Scan();
         }
 
         Directory.CreateDirectory(Path.Combine(folder, SavedFolder));
