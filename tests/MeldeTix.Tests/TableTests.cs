@@ -47,7 +47,8 @@ public class TableTests
     {
         var table = new DataTable { ItemsSource = rows, PersistenceKey = key ?? Guid.NewGuid().ToString("N") };
         table.Columns.Add(new DataTableColumn { Header = "Name", BindingPath = "Name", IsReadOnly = false });
-        table.Columns.Add(new DataTableColumn { Header = "Size", BindingPath = "Size", IsReadOnly = false });
+        // Markup may set IsReadOnly before BindingPath.
+        table.Columns.Add(new DataTableColumn { Header = "Size", IsReadOnly = false, BindingPath = "Size" });
         setup?.Invoke(table);
         return table;
     }

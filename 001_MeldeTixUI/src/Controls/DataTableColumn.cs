@@ -277,7 +277,7 @@ public class DataTableColumn : DataGridTemplateColumn
 
     static DataTableColumn()
     {
-        BindingPathProperty.Changed.AddClassHandler<DataTableColumn>((x, _) => x.BuildCellTemplate());
+        BindingPathProperty.Changed.AddClassHandler<DataTableColumn>((x, _) => { x.BuildCellTemplate(); x.BuildCellEditingTemplate(); });
         NullTextProperty.Changed.AddClassHandler<DataTableColumn>((x, _) => x.BuildCellTemplate());
         AlignmentProperty.Changed.AddClassHandler<DataTableColumn>((x, _) => x.BuildTemplates());
         ColorProperty.Changed.AddClassHandler<DataTableColumn>((x, _) => x.BuildTemplates());
