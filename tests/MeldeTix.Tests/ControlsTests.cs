@@ -237,7 +237,7 @@ public class ControlsTests
         (save.Header, save.InputGesture, refresh.Header, refresh.InputGesture) = ("Save", KeyGesture.Parse("Ctrl+S"), "Refresh", KeyGesture.Parse("F5"));
         var ran = new List<object?>();
         save.Click += (_, _) => ran.Add(save.Header);
-        refresh.Click += (_, _) => ran.Add(refresh.Header);
+        refresh.Command = new Counted(() => ran.Add(refresh.Header));
 
         window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
         window.KeyPressQwerty(PhysicalKey.F5, RawInputModifiers.None);
@@ -251,6 +251,13 @@ public class ControlsTests
         Assert.Equal(3, ran.Count);
         Assert.Equal("Refresh action triggered", ToastHistory.Recent[0].ContentLine);
         window.Close();
+    }
+
+    private sealed class Counted(Action run) : System.Windows.Input.ICommand
+    {
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
+        public bool CanExecute(object? parameter) => true;
+        public void Execute(object? parameter) => run();
     }
 
     // U9: the Notifications page deletes the selected entry on the Delete key, as its context menu's Delete shows.

@@ -139,7 +139,7 @@ public class FpMenuItem : MenuItem
             RaiseEvent(args);
 
             // Also execute the Command if bound.
-            if (Command is { } cmd && cmd.CanExecute(CommandParameter))
+            if (!args.Handled && Command is { } cmd && cmd.CanExecute(CommandParameter))
             {
                 cmd.Execute(CommandParameter);
             }
