@@ -160,11 +160,14 @@ public class DataTests
         Make(now.AddDays(-1).AddSeconds(-5));
         Make(now.AddDays(-10));
         var reasoned = Make(now.AddDays(-30), "before-import");
+        // A project of the same name in another folder: its saves do not count against this one's.
+        var otherProject = Make(now.AddSeconds(-30));
+        File.WriteAllText(otherProject + ".source", Path.Combine(TestData.NewFolder(), name + ".fpproj"));
 
         BackupService.PruneProjects(project);
 
         var left = BackupService.List().Where(b => b.Name == name).Select(b => b.FilePath).Order();
-        Assert.Equal(new[] { newest, yesterday, reasoned }.Concat(recent.Take(4)).Order(), left);
+        Assert.Equal(new[] { newest, yesterday, reasoned, otherProject }.Concat(recent.Take(4)).Order(), left);
         Assert.Equal(project, BackupService.List().First(b => b.FilePath == newest).SourcePath);
         Assert.Equal("before import", BackupService.List().First(b => b.FilePath == reasoned).Reason);
     }

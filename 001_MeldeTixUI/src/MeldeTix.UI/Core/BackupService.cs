@@ -94,7 +94,7 @@ public static class BackupService
         {
             var name = Path.GetFileNameWithoutExtension(projectPath);
             var mine = ListFolder(Path.Combine(UserFolder, ProjectsFolderName), BackupKind.Project, LibraryLocation.CurrentUser)
-                .Where(b => b.Name == name && b.Reason is null)
+                .Where(b => b.Name == name && b.Reason is null && SameSource(b.SourcePath, projectPath))
                 .OrderByDescending(b => b.CreatedUtc)
                 .ToList();
 
@@ -173,11 +173,14 @@ public static class BackupService
                     {
                         try
                         {
+                            using var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                            using var buffer = new MemoryStream();
+                            source.CopyTo(buffer);
                             var entry = archive.CreateEntry(Path.GetRelativePath(root, file).Replace('\\', '/'), CompressionLevel.Optimal);
                             entry.LastWriteTime = File.GetLastWriteTime(file);
-                            using var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                             using var target = entry.Open();
-                            source.CopyTo(target);
+                            buffer.Position = 0;
+                            buffer.CopyTo(target);
                         }
                         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                         {
@@ -211,9 +214,12 @@ public static class BackupService
         {
             // What is there now is kept first: restoring is not the kind of thing
             // somebody should be able to lose work to by mistake.
-            BackupLibrariesNow("before restoring");
-
             var root = LibraryLocation.Root;
+            if (BackupLibrariesNow("before restoring") is null && Directory.Exists(root)
+                && Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
+                    .Any(f => !LibraryLocation.IsHidden(root, f) && !f.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)))
+                throw new IOException("The libraries could not be backed up, so nothing was restored.");
+
             lock (Gate)
             {
                 using var archive = SafeArchive.OpenRead(backup.FilePath, ArchiveLimits.Backup);
@@ -330,6 +336,12 @@ public static class BackupService
             AppLogger.Log($"[Backups] {Path.GetFileName(path)} not removed: {e.Message}");
         }
     }
+
+    /// <summary>Whether a project backup came from this project. One without a
+    /// recorded source is taken to match on its name alone.</summary>
+    private static bool SameSource(string? source, string projectPath) =>
+        string.IsNullOrEmpty(source) ||
+        string.Equals(Path.GetFullPath(source), Path.GetFullPath(projectPath), StringComparison.OrdinalIgnoreCase);
 
     private static string SafeName(string name)
     {
