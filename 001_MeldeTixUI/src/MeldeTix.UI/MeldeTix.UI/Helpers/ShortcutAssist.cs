@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 
 namespace MeldeTix.UI.Helpers;
@@ -25,7 +26,7 @@ namespace MeldeTix.UI.Helpers;
 /// keyboard shortcut via <see cref="ShortcutService"/>.
 /// <see cref="HintProperty"/> only adds the display text to the tooltip.
 ///
-/// Why auto-register on first load and not on attach: AXAML attaches properties before the
+/// Why auto-register on load and not on attach: AXAML attaches properties before the
 /// control is placed in the visual tree, so at attach time there's no owner to bind to yet.
 /// By Loaded time the control knows which window owns it.
 /// </summary>
@@ -37,7 +38,7 @@ public static class ShortcutAssist
     public static readonly AttachedProperty<string?> HintProperty =
         AvaloniaProperty.RegisterAttached<Control, string?>("Hint", typeof(ShortcutAssist));
 
-    // Registration happens once on the first Loaded, so the global service gets a real
+    // Registration happens on each Loaded, so the global service gets a real
     // Visual owner. Unloaded unregisters to avoid leaks.
     static ShortcutAssist()
     {
@@ -58,16 +59,19 @@ public static class ShortcutAssist
             return;
         }
 
+        var tooltipApplied = false;
         void OnLoaded(object? sender, RoutedEventArgs args)
         {
-            control.Loaded -= OnLoaded;
-            ApplyTooltip(control, gesture);
+            if (!tooltipApplied)
+            {
+                tooltipApplied = true;
+                ApplyTooltip(control, gesture);
+            }
             TryAutoRegister(control, gesture);
         }
 
         void OnUnloaded(object? sender, RoutedEventArgs args)
         {
-            control.Unloaded -= OnUnloaded;
             ShortcutService.Instance.Unregister(gesture, control);
         }
 
@@ -122,6 +126,10 @@ public static class ShortcutAssist
             action: () =>
             {
                 // Invoke the same click semantics Avalonia would give a keyboard command.
+                if (button is ToggleButton toggle)
+                {
+                    toggle.SetCurrentValue(ToggleButton.IsCheckedProperty, toggle.IsChecked != true);
+                }
                 var args = new RoutedEventArgs(Button.ClickEvent, button);
                 button.RaiseEvent(args);
                 // If nothing handled the event but there is a bound command, fire it directly.
