@@ -89,6 +89,7 @@ public static class HangWatchdog
             {
                 inHang = true;
                 ReportHang(blocked);
+                lastTick = Stopwatch.GetTimestamp();
             }
             else if (inHang && blocked < TimeSpan.FromSeconds(2))
             {
