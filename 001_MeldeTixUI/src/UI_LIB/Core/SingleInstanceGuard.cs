@@ -122,9 +122,7 @@ public static class SingleInstanceGuard
     }
 
     private static System.IO.Pipes.PipeOptions UserOnly =>
-        OperatingSystem.IsWindows()
-            ? System.IO.Pipes.PipeOptions.None
-            : System.IO.Pipes.PipeOptions.CurrentUserOnly;
+        System.IO.Pipes.PipeOptions.CurrentUserOnly;
 
     private static void TrySendArgs(string[] args)
     {
