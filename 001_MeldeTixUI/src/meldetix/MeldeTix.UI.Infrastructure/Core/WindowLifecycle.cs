@@ -99,7 +99,20 @@ public static class WindowLifecycle
         }
         catch { }
         try { await (SaveOnCloseCallback?.Invoke() ?? Task.CompletedTask); }
-        catch { }     // a failed save must not block closing
+        catch (Exception ex)
+        {
+            // A failed save must not block closing, but the user decides whether to leave.
+            try { pending?.Dismiss(); } catch { }
+            pending = null;
+            try { AppLogger.Log($"[{nameof(WindowLifecycle)}] saving before close failed: {ex}"); }
+            catch { }
+            if (!await DialogService.Instance.ConfirmDestructiveAsync(
+                    title: "Saving failed",
+                    message: $"Your changes could not be saved ({ex.Message}). Close without saving?",
+                    confirmText: "Close Anyway",
+                    cancelText: "Cancel"))
+                throw new OperationCanceledException("Close cancelled after a failed save.", ex);
+        }
         try { pending?.Dismiss(); } catch { }
     }
 
@@ -169,7 +182,10 @@ public static class WindowLifecycle
                     return;
                 }
                 if (answer == SaveChangesResult.Save)
-                    await SaveBeforeClosingAsync();
+                {
+                    try { await SaveBeforeClosingAsync(); }
+                    catch (OperationCanceledException) { EndCloseRequest(request, false); return; }
+                }
             }
             else
             {
@@ -188,7 +204,10 @@ public static class WindowLifecycle
                 // expect the result to be on disk, not to have to answer a third
                 // dialog asking if they would like to keep their work.
                 if (dirty && prefs.AutoSaveOnClose)
-                    await SaveBeforeClosingAsync();
+                {
+                    try { await SaveBeforeClosingAsync(); }
+                    catch (OperationCanceledException) { EndCloseRequest(request, false); return; }
+                }
             }
             // The dialogs above run until the user answers, which can be any
             // length of time, so the teardown timing starts only here.
