@@ -267,7 +267,8 @@ namespace MeldeTix.UI.Theme
             int maxLength = GetMaxLength(textBox);
 
             // Block if max length is reached (for non-control keys)
-            if ((textBox.Text?.Length ?? 0) >= maxLength && !IsControlKey(e.Key) && e.Key != Key.Back && e.Key != Key.Delete)
+            if ((textBox.Text?.Length ?? 0) >= maxLength && !IsControlKey(e.Key) && e.Key != Key.Back && e.Key != Key.Delete &&
+                textBox.SelectedText.Length == 0 && (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) == 0)
             {
                 e.Handled = true;
                 return;
