@@ -70,7 +70,8 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
             .Where(c => c.Width.IsStar && saved.ContainsKey(GetColumnPersistKey(c) ?? string.Empty))
             .Sum(GetContentWidth);
 
-        keep = new List<DataGridColumn>(autoColumns);
+        keep = new List<DataGridColumn>(autoColumns
+            .Where(c => !saved.ContainsKey(GetColumnPersistKey(c) ?? string.Empty)));
         var hideOrdered = autoColumns
             .OfType<DataTableColumn>()
             .Where(c => c.AutoHidePriority > 0)
@@ -85,7 +86,11 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
                 break;
             }
 
-            keep.Remove(c);
+            if (!keep.Remove(c))
+            {
+                available += GetContentWidth(c);
+            }
+
             hide.Add(c);
         }
 
