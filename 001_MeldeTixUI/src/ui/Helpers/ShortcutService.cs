@@ -240,7 +240,7 @@ public sealed class ShortcutService
                 "shift" => KeyModifiers.Shift,
                 "alt" => KeyModifiers.Alt,
                 "meta" or "cmd" => IsMac ? KeyModifiers.Control : KeyModifiers.Meta,
-                "win" => KeyModifiers.Meta,
+                "win" or "windows" => KeyModifiers.Meta,
                 _ => KeyModifiers.None
             };
         }
