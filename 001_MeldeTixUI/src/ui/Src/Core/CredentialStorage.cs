@@ -134,7 +134,16 @@ public sealed class CredentialStorage
 
         if (string.IsNullOrEmpty(plain)) return Empty();
 
-        var loaded = JsonSerializer.Deserialize<Dictionary<string, CredentialEntry>>(plain, JsonOptions);
+        Dictionary<string, CredentialEntry>? loaded;
+        try
+        {
+            loaded = JsonSerializer.Deserialize<Dictionary<string, CredentialEntry>>(plain, JsonOptions);
+        }
+        catch (JsonException)
+        {
+            // Decrypted with a key that changed since: garbage, the same as a corrupt envelope.
+            return Empty();
+        }
         return loaded is null
             ? Empty()
             : new Dictionary<string, CredentialEntry>(loaded, StringComparer.OrdinalIgnoreCase);
