@@ -93,7 +93,8 @@ public class ProductInfo
             v = v[1..];
 
         var dash = v.IndexOf('-');   // drop prerelease / build metadata
-        return dash > 0 ? v[..dash] : v;
+        v = dash > 0 ? v[..dash] : v;
+        return v.Count(c => c == '.') == 1 ? v + ".0" : v;
     }
 
     /// <summary>
