@@ -237,7 +237,7 @@ public class ControlsTests
         (save.Header, save.InputGesture, refresh.Header, refresh.InputGesture) = ("Save", KeyGesture.Parse("Ctrl+S"), "Refresh", KeyGesture.Parse("F5"));
         var ran = new List<object?>();
         save.Click += (_, _) => ran.Add(save.Header);
-        refresh.Command = new Counted(() => ran.Add(refresh.Header));
+        refresh.Command = new ActionCommand(() => ran.Add(refresh.Header));
 
         window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
         window.KeyPressQwerty(PhysicalKey.F5, RawInputModifiers.None);
@@ -253,7 +253,7 @@ public class ControlsTests
         window.Close();
     }
 
-    private sealed class Counted(Action run) : System.Windows.Input.ICommand
+    private sealed class ActionCommand(Action run) : System.Windows.Input.ICommand
     {
         public event EventHandler? CanExecuteChanged { add { } remove { } }
         public bool CanExecute(object? parameter) => true;
