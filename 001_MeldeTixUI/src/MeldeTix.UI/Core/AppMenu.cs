@@ -37,7 +37,7 @@ public static class AppMenu
     private static Action? _showSettings;
     private static Action? _showAbout;
     private static readonly List<Item> _items = new();
-    private static readonly string[] MenuOrder = { "File", "Edit", "Tools", "Help" };
+    private static readonly string[] MenuOrder = { File, Edit, Tools, Help };
 
     /// <summary>
     /// The app's one prepared application menu. Kept as a side object rather than
@@ -123,14 +123,14 @@ public static class AppMenu
         try
         {
             // Update the object the application menu reads from (set in Prepare).
-            if (_appMenu is { } app)
+            if (_appMenu is { } appMenu)
             {
-                app.Items.Clear();
-                FillAppMenu(app);
+                appMenu.Items.Clear();
+                FillAppMenu(appMenu);
             }
 
-            if (_window is { } wnd2)
-                NativeMenu.SetMenu(wnd2, BuildMenuBar());
+            if (_window is { } window)
+                NativeMenu.SetMenu(window, BuildMenuBar());
         }
         catch (Exception ex)
         {
@@ -186,8 +186,8 @@ public static class AppMenu
     private static NativeMenuItem MenuItem(string header, Action execute, string? gesture = null)
     {
         var item = new NativeMenuItem(header);
-        if (gesture is not null && ParseGesture(gesture) is { } kg)
-            item.Gesture = kg; // right-aligned shortcut hint, like a real menu
+        if (gesture is not null && ParseGesture(gesture) is { } keyGesture)
+            item.Gesture = keyGesture; // right-aligned shortcut hint, like a real menu
         item.Click += (_, _) =>
         {
             // A failing handler must not surface as an unhandled UI-thread

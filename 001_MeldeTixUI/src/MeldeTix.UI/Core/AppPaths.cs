@@ -6,13 +6,13 @@ namespace MeldeTix.UI.Core;
 
 public static class AppPaths
 {
-    const string WindowsDisplayName = "MeldeTix";
+    const string ProductFolderName = "MeldeTix";
     public const string InstallerBundleName = "MeldeTix Installer.app";
 
     public static string SharedFolder
         => SharedFolderForTests ?? (OperatingSystem.IsMacOS()
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", WindowsDisplayName)
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), WindowsDisplayName));
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", ProductFolderName)
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), ProductFolderName));
     internal static string? SharedFolderForTests { get; set; }
     public static string AccountFolder => Path.Combine(SharedFolder, "Account");
     public static string DeviceIdPath => Path.Combine(AccountFolder, "device.id");
@@ -25,10 +25,10 @@ public static class AppPaths
         get
         {
             if (OperatingSystem.IsWindows())
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), WindowsDisplayName);
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductFolderName);
             if (OperatingSystem.IsMacOS())
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Caches", WindowsDisplayName);
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", WindowsDisplayName);
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Caches", ProductFolderName);
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", ProductFolderName);
         }
     }
     public static string CacheFolder(string name) => Path.Combine(LocalFolder, name);
@@ -43,7 +43,7 @@ public static class AppPaths
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library",
                                     "Application Support", "MeldeTix Backups");
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                                ".local", "share", WindowsDisplayName, "Backups");
+                                ".local", "share", ProductFolderName, "Backups");
         }
     }
     // Each app writes its logs to its own folder under Logs.
@@ -54,8 +54,8 @@ public static class AppPaths
     // own folder.
     public static string InstallerFolder => OperatingSystem.IsWindows()
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                       "Programs", WindowsDisplayName, "Installer")
-        : OperatingSystem.IsLinux() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", WindowsDisplayName, "Installer")
+                       "Programs", ProductFolderName, "Installer")
+        : OperatingSystem.IsLinux() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", ProductFolderName, "Installer")
         : MacApplicationsFolder();
 
     public static string InstallerBundlePath => Path.Combine(InstallerFolder, InstallerBundleName);

@@ -13,7 +13,7 @@ public sealed class ItemEditTracker
     private readonly Func<ItemStore?> _store;
     private readonly string _what;
 
-    private ItemStore? _held;
+    private ItemStore? _editingStore;
     private string? _id;
 
     /// <param name="store">Whatever library store is open right now, or null.</param>
@@ -36,7 +36,7 @@ public sealed class ItemEditTracker
         if (store is null) return;
 
         var held = store.TryBeginEdit(id);
-        _held = store;
+        _editingStore = store;
         _id = id;
 
         if (held is not null)
@@ -48,9 +48,9 @@ public sealed class ItemEditTracker
 
     public void End()
     {
-        if (_held is not null && _id is not null)
-            _held.EndEdit(_id);
-        _held = null;
+        if (_editingStore is not null && _id is not null)
+            _editingStore.EndEdit(_id);
+        _editingStore = null;
         _id = null;
     }
 }

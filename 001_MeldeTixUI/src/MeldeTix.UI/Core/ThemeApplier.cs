@@ -28,8 +28,7 @@ public static class ThemeApplier
             return;
         }
 
-        var app = Application.Current;
-        app.RequestedThemeVariant = PreferencesService.Preferences.ThemeMode switch
+        Application.Current.RequestedThemeVariant = PreferencesService.Preferences.ThemeMode switch
         {
             ThemeMode.Dark => ThemeVariant.Dark,
             ThemeMode.Light => ThemeVariant.Light,

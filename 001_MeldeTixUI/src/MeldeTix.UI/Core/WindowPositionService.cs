@@ -18,12 +18,12 @@ public static class WindowPositionService
         };
         string key = ScreenFingerprint.Compute(window);
         Dictionary<string, Dictionary<string, WindowSettings>> setups = AppDataStore.Data.WindowSetups;
-        if (!setups.TryGetValue(key, out Dictionary<string, WindowSettings>? window_setups))
+        if (!setups.TryGetValue(key, out Dictionary<string, WindowSettings>? windowSetups))
         {
-            window_setups = new Dictionary<string, WindowSettings>();
-            setups[key] = window_setups;
+            windowSetups = new Dictionary<string, WindowSettings>();
+            setups[key] = windowSetups;
         }
-        window_setups[name] = settings;
+        windowSetups[name] = settings;
         AppDataStore.Save();
     }
 

@@ -207,16 +207,15 @@ public class SortingService
             var baseComparer = clause.SortRule != null ? Get(clause.SortRule) : null;
             if (baseComparer == null)
                 baseComparer = Comparer<object?>.Default;
-            var comparer = baseComparer;
-            var property = new PropertyValueComparer(clause.PropertyName, comparer);
+            var propertyComparer = new PropertyValueComparer(clause.PropertyName, baseComparer);
 
             ordered = ordered == null
                 ? (clause.Direction == ListSortDirection.Ascending
-                    ? items.OrderBy(x => x, property)
-                    : items.OrderByDescending(x => x, property))
+                    ? items.OrderBy(x => x, propertyComparer)
+                    : items.OrderByDescending(x => x, propertyComparer))
                 : (clause.Direction == ListSortDirection.Ascending
-                    ? ordered.ThenBy(x => x, property)
-                    : ordered.ThenByDescending(x => x, property));
+                    ? ordered.ThenBy(x => x, propertyComparer)
+                    : ordered.ThenByDescending(x => x, propertyComparer));
         }
 
         return ordered ?? (IEnumerable<object?>)items;

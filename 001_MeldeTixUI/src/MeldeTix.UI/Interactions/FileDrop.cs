@@ -63,8 +63,7 @@ public static class FileDrop
 
     private static void OnEnabledChanged(Control control, AvaloniaPropertyChangedEventArgs e)
     {
-        var value = e.NewValue is bool enabled && enabled;
-        if (value)
+        if (e.NewValue is bool enabled && enabled)
         {
             DragDrop.SetAllowDrop(control, true);
             control.AddHandler(DragDrop.DragEnterEvent, OnDragEnter);

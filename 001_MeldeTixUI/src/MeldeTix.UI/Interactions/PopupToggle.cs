@@ -71,7 +71,7 @@ internal static class PopupToggle
                     var popupChild = popup.Child;
                     if (popupChild is not null && ReferenceEquals(v, popupChild)) return;
                     if (popupChild is not null &&
-                        popupChild.GetVisualDescendants().Any(d => (object)d == (object)e.Source))
+                        popupChild.GetVisualDescendants().Any(d => ReferenceEquals(d, e.Source)))
                     {
                         return;
                     }

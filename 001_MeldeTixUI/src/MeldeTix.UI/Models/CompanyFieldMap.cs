@@ -29,7 +29,7 @@ public sealed class CompanyFieldMap
 
     public void SetUserFieldName(int n, string? name)
     {
-        if (n < 1 || n > 7) return;
+        if (n < 1 || n > FixtureFields.UserFieldCount) return;
         while (UserFieldNames.Count < n) UserFieldNames.Add(string.Empty);
         UserFieldNames[n - 1] = name?.Trim() ?? string.Empty;
     }

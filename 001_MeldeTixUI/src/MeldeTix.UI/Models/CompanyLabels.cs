@@ -26,7 +26,7 @@ public static class LabelFieldKeys
         Plot, "PositionName", "FixtureId",
         "CircuitName", "Layer",
         "Class", "System", "Mode",
-    }.Concat(Enumerable.Range(1, 7).Select(FixtureFields.UserField)).ToArray();
+    }.Concat(Enumerable.Range(1, FixtureFields.UserFieldCount).Select(FixtureFields.UserField)).ToArray();
 }
 
 /// <summary>

@@ -227,9 +227,9 @@ public static class HangWatchdog
         {
             if (!File.Exists(MarkerPath))
                 return;
-            var when = File.ReadAllText(MarkerPath);
+            var recorded = File.ReadAllText(MarkerPath);
             AppLogger.Log("[Hang] The previous session froze and was closed while frozen. Recorded:" +
-                          Environment.NewLine + when);
+                          Environment.NewLine + recorded);
             File.Delete(MarkerPath);
         }
         catch
