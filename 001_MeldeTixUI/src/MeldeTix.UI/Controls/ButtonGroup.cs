@@ -128,9 +128,9 @@ public partial class ButtonGroup : StackPanel
         }
         foreach (var c in Children)
         {
-            if (c is Avalonia.Controls.Control ctl && _visibilityWatched.Add(ctl))
+            if (_visibilityWatched.Add(c))
             {
-                ctl.PropertyChanged += OnChildPropertyChanged;
+                c.PropertyChanged += OnChildPropertyChanged;
             }
         }
     }
@@ -152,24 +152,20 @@ public partial class ButtonGroup : StackPanel
         // Reset all position classes
         foreach (var c in Children)
         {
-            if (c is Avalonia.Controls.Control ctl)
-            {
-                ctl.Classes.Set("bg-first", false);
-                ctl.Classes.Set("bg-middle", false);
-                ctl.Classes.Set("bg-last", false);
-                ctl.Classes.Set("bg-only", false);
-                ctl.Classes.Set("bg-child", true);
-            }
+            c.Classes.Set("bg-first", false);
+            c.Classes.Set("bg-middle", false);
+            c.Classes.Set("bg-last", false);
+            c.Classes.Set("bg-only", false);
+            c.Classes.Set("bg-child", true);
         }
 
         // Visible children only — hidden children should not break the chain
         var visible = new System.Collections.Generic.List<StyledElement>();
         foreach (var c in Children)
         {
-            if (c is Avalonia.Controls.Control ctl && ctl.IsVisible
-                && c is StyledElement se)
+            if (c.IsVisible)
             {
-                visible.Add(se);
+                visible.Add(c);
             }
         }
 

@@ -127,7 +127,7 @@ public partial class CompanyFieldsView : UserControl
         // Setting the box would otherwise come back as a colour chosen by hand.
         var wasLoading = _loading;
         _loading = true;
-        try { ColorBox.Color = Color.TryParse(current ?? "#3F3F46", out var c) ? c : Colors.Gray; }
+        try { ColorBox.Color = Color.TryParse(current ?? CompanyProfile.NeutralAccent, out var c) ? c : Colors.Gray; }
         finally { _loading = wasLoading; }
     }
 }

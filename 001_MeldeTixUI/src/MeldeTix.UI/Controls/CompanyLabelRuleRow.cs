@@ -5,11 +5,11 @@ using MeldeTix.UI.Core;
 
 namespace MeldeTix.UI.Controls;
 
-/// <summary>The label editor's rule table (#159), bound to a <see cref="CompanyLabelRule"/>.
+/// <summary>The label editor's rule table, bound to a <see cref="CompanyLabelRule"/>.
 /// A field becomes either a fixture type ("the fixture is one of the styles...") or a free
 /// value ("the fixture model ... is 44") with an operator ("is" / "from - to"); a range has no
 /// fixture-type field. The value and the field are wired separately: a combo's selection is
-/// one-way, so switching field calls every property that depends on it (#239).</summary>
+/// one-way, so switching field calls every property that depends on it.</summary>
 public sealed class CompanyLabelRuleRow : CompanyLabelsRowBase
 {
     private readonly System.Action _changed;

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using MeldeTix.UI.Core;
-using PalColor = Avalonia.Media.Color;
 
 namespace MeldeTix.UI.Controls;
 
@@ -276,16 +275,16 @@ public partial class CompanyLabelsView : UserControl
         var at  = row.Row.Fields.IndexOf(pill.Key);
 
         var menu = new MenuFlyout();
-        void Action(string header, bool enabled, Action act)
+        void AddMenuItem(string header, bool enabled, Action act)
         {
             var item = new MenuItem { Header = header, IsEnabled = enabled };
             item.Click += (_, _) => act();
             menu.Items.Add(item);
         }
 
-        Action("Move left",  at > 0,                          () => row.Move(pill.Key, -1));
-        Action("Move right", at < row.Row.Fields.Count - 1,   () => row.Move(pill.Key,  1));
-        Action("Remove",     true,                            () => row.Remove(pill.Key));
+        AddMenuItem("Move left",  at > 0,                          () => row.Move(pill.Key, -1));
+        AddMenuItem("Move right", at < row.Row.Fields.Count - 1,   () => row.Move(pill.Key,  1));
+        AddMenuItem("Remove",     true,                            () => row.Remove(pill.Key));
 
         menu.ShowAt(host);
     }
@@ -297,7 +296,7 @@ public partial class CompanyLabelsView : UserControl
         Touched();
     }
 
-    private void SetColor(PalColor c, bool fill)
+    private void SetColor(Color c, bool fill)
     {
         if (_loading || _part is null) return;
         var hex = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
@@ -446,7 +445,7 @@ public partial class CompanyLabelsView : UserControl
 
         // The part being edited is outlined in the canvas selection color.
         var highlight = new SolidColorBrush(
-            this.TryFindResource("CanvasSelectionColor", ActualThemeVariant, out var found) && found is PalColor color
+            this.TryFindResource("CanvasSelectionColor", ActualThemeVariant, out var found) && found is Color color
                 ? color
                 : Colors.Orange);
 
@@ -489,6 +488,6 @@ public partial class CompanyLabelsView : UserControl
         => SampleValues.GetValueOrDefault(key)
            ?? (FixtureFields.UserFieldNumber(key) > 0 ? "Text" : LabelFieldKeys.DisplayName(key));
 
-    internal static PalColor Parse(string? hex, PalColor fallback)
-        => PalColor.TryParse(hex, out var c) ? c : fallback;
+    internal static Color Parse(string? hex, Color fallback)
+        => Color.TryParse(hex, out var c) ? c : fallback;
 }

@@ -20,14 +20,14 @@ public sealed class CompanyLegendChipPadding : IValueConverter
         throw new NotSupportedException();
 }
 
-/// <summary>One line of the legends card's preview (#226, #271): a chip colored like the
-/// legend, showing the size text (#279) in that color.</summary>
+/// <summary>One line of the legends card's preview: a chip colored like the
+/// legend, showing the size text in that color.</summary>
 public sealed record CompanyLegendPreviewLine(
     CompanyLegendRowItem Row, string Text, LabelFieldSize Size, bool IsBold,
     Avalonia.Media.IBrush Foreground, Avalonia.Media.IBrush Background,
     Avalonia.Media.IBrush Outline)
 {
-    /// <summary>The legend's name (#325): the preview column's header.</summary>
+    /// <summary>The legend's name: the preview column's header.</summary>
     public string Name => Row.Title;
 
     public bool IsLarge => Size == LabelFieldSize.Large;

@@ -4,7 +4,7 @@ using MeldeTix.UI.Core;
 
 namespace MeldeTix.UI.Controls;
 
-/// <summary>The wizard's company page (#97, #153): the name, color and logos PDF output is
+/// <summary>The wizard's company page: the name, color and logos PDF output is
 /// stamped with.</summary>
 public sealed partial class CompanySetupStep : OnboardingStep
 {

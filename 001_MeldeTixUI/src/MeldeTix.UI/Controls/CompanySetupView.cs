@@ -29,9 +29,9 @@ public partial class CompanySetupView : UserControl
 
 	private void OnYourLogoChanged()
 	{
-		var have = YourLogo.Current is not null;
-		var there = _draft.Style.ExtraLogos.Exists(l => l.Source == "you");
-		if (have && !there) _draft.Style.ExtraLogos.Add(new DocumentLogo { Source = "you" });
-		else if (!have && there) _draft.Style.ExtraLogos.RemoveAll(l => l.Source == "you");
+		var hasYourLogo = YourLogo.Current is not null;
+		var showsYourLogo = _draft.Style.ExtraLogos.Exists(l => l.Source == DocumentLogos.YourLogo);
+		if (hasYourLogo && !showsYourLogo) _draft.Style.ExtraLogos.Add(new DocumentLogo { Source = DocumentLogos.YourLogo });
+		else if (!hasYourLogo && showsYourLogo) _draft.Style.ExtraLogos.RemoveAll(l => l.Source == DocumentLogos.YourLogo);
 	}
 }

@@ -56,7 +56,7 @@ public partial class CompanyStyleView : UserControl
     {
         var options = new List<CompanyLayoutOption<string>> { new(string.Empty, "None") };
         options.Add(new CompanyLayoutOption<string>(
-            "you",
+            DocumentLogos.YourLogo,
             YourProfile.LogoPath == null ? "Your logo (not set)" : "Your logo"));
         options.AddRange(WorkgroupLogos.All.Select(l => new CompanyLayoutOption<string>(
             DocumentLogos.ForWorkgroup(l.Id), l.Name)));

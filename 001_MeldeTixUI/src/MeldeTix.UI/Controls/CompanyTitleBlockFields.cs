@@ -4,7 +4,7 @@ using MeldeTix.UI.Core;
 
 namespace MeldeTix.UI.Controls;
 
-/// <summary>One row of the document fields editor (#25): a tick, the field's name, where its
+/// <summary>One row of the document fields editor: a tick, the field's name, where its
 /// contents come from, and - for fixed text - the text itself. Editing pushes straight to the
 /// field.</summary>
 public sealed class TitleBlockFieldRow : INotifyPropertyChanged

@@ -217,7 +217,7 @@ public partial class DataTable
     private double _targetScrollValue;
     private TimeSpan _lastScrollFrameTime;
     private readonly Dictionary<DataGridRow, List<(INotifyPropertyChanged, PropertyChangedEventHandler)>> _rowClassSubs;
-    private readonly Dictionary<DataGridRow, (Border scanner, IDisposable hook)> _rowLoaderBars;
+    private readonly Dictionary<DataGridRow, (Border clipper, IDisposable hook)> _rowLoaderBars;
     private static readonly ConcurrentDictionary<(Type, string), PropertyInfo?> _pathPropertyCache = new();
     private static readonly ConcurrentDictionary<Type, PropertyInfo[]> _stringPropertyCache = new();
 

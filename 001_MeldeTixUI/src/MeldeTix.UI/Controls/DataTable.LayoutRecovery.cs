@@ -93,7 +93,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         return column.IsVisible && column != _checkboxColumn;
     }
 
-    private void OnColorToggleClicked(object? sender, RoutedEventArgs e)
+    private void OnResetColumnWidthsClicked(object? sender, RoutedEventArgs e)
     {
         ResetColumnWidths();
     }

@@ -44,7 +44,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
             };
 
             var col = column;
-            var colHeader = GetColumnPersistKey(column);
+            var persistKey = GetColumnPersistKey(column);
             checkBox.IsCheckedChanged += (_, _) =>
             {
                 _spaceHidden.Remove(col);
@@ -57,9 +57,9 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
                 // Onthoud expliciet tonen/verbergen, ook voor kolommen die standaard verborgen zijn
                 var shown = _userShownColumns ??= new HashSet<string>(StringComparer.Ordinal);
                 if (col.IsVisible)
-                    shown.Add(colHeader);
+                    shown.Add(persistKey);
                 else
-                    shown.Remove(colHeader);
+                    shown.Remove(persistKey);
 
                 SaveColumnVisibility();
             };
@@ -324,16 +324,16 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
 
         var items = source.Cast<object>().Where(row => row != null).ToList();
 
-        var sorted = _sortTrackedView?.SortDescriptions;
-        if (sorted is not { Count: > 0 }) return items;
+        var sortDescriptions = _sortTrackedView?.SortDescriptions;
+        if (sortDescriptions is not { Count: > 0 }) return items;
 
         // Sortering nadoen op een losse weergave, zonder de grid zelf te raken.
         try
         {
-            var performed = new DataGridCollectionView(items);
-            foreach (var sd in sorted)
-                performed.SortDescriptions.Add(sd);
-            return performed.Cast<object>().ToList();
+            var sortedView = new DataGridCollectionView(items);
+            foreach (var sd in sortDescriptions)
+                sortedView.SortDescriptions.Add(sd);
+            return sortedView.Cast<object>().ToList();
         }
         catch (Exception ex)
         {
@@ -668,8 +668,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         if (!point.Properties.IsLeftButtonPressed) return;
         if (modifiers != KeyModifiers.None) return;
 
-        var row = e.Row;
-        var item = (row as StyledElement)?.DataContext;
+        var item = e.Row?.DataContext;
         if (item is null) return;
 
         Dispatcher.UIThread.Post(() =>

@@ -184,11 +184,11 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
             // Defer visual-updates naar Loaded om template-children tijd te geven.
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
-                var growBorder = _dataGrid.GetVisualDescendants().OfType<Avalonia.Controls.Border>().FirstOrDefault();
-                if (growBorder != null)
+                var gridBorder = _dataGrid.GetVisualDescendants().OfType<Avalonia.Controls.Border>().FirstOrDefault();
+                if (gridBorder != null)
                 {
-                    growBorder.CornerRadius = new CornerRadius(0);
-                    growBorder.BorderThickness = new Thickness(0);
+                    gridBorder.CornerRadius = new CornerRadius(0);
+                    gridBorder.BorderThickness = new Thickness(0);
                 }
             }, Avalonia.Threading.DispatcherPriority.Loaded);
         }

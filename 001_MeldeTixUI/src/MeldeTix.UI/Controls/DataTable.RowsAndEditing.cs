@@ -121,7 +121,7 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         else if (_rowLoaderBars.TryGetValue(row, out var entry))
         {
             entry.hook.Dispose();
-            _rowLoaderOverlay.Children.Remove(entry.scanner);
+            _rowLoaderOverlay.Children.Remove(entry.clipper);
             _rowLoaderBars.Remove(row);
         }
     }

@@ -250,23 +250,23 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
         };
         foreach (var (column, list) in samples)
         {
-            var foreign = MeasureTexts(list, probe);
+            var textWidth = MeasureTexts(list, probe);
 
             // Columns with edit options show a ComboBox while editing:
             // measure the options too and add the ComboBox chrome.
             var edit = (column as DataTableColumn)?.EditOptions;
             if (edit is { Count: > 0 })
             {
-                foreign = Math.Max(foreign,
+                textWidth = Math.Max(textWidth,
                     MeasureTexts(edit.Where(o => !string.IsNullOrEmpty(o)), probe)) + ComboEditChrome;
             }
 
-            if (foreign <= 0)
+            if (textWidth <= 0)
             {
                 continue;
             }
 
-            widths[column] = Math.Ceiling(foreign + CellHorizontalChrome);
+            widths[column] = Math.Ceiling(textWidth + CellHorizontalChrome);
         }
 
         return widths;
@@ -370,21 +370,21 @@ public partial class DataTable : TemplatedControl, ISectionHeaderToolbarProvider
     /// </summary>
     private void OnGridPointerReleasedForWidths(object? sender, PointerReleasedEventArgs e)
     {
-        var viewportBefore = _widthsAtPress;
+        var widthsAtPress = _widthsAtPress;
         _widthsAtPress = null;
         _dragColumn = null;
-        if (viewportBefore != null)
+        if (widthsAtPress != null)
         {
             // Update the column max widths after the layout pass.
             Dispatcher.UIThread.Post(UpdateColumnMaxWidths, DispatcherPriority.Loaded);
         }
 
-        if (viewportBefore == null || _dataGrid == null)
+        if (widthsAtPress == null || _dataGrid == null)
         {
             return;
         }
 
-        var changed = viewportBefore
+        var changed = widthsAtPress
             .Where(kv => Math.Abs(kv.Key.ActualWidth - kv.Value) > 1)
             .ToList();
         if (changed.Count == 0)

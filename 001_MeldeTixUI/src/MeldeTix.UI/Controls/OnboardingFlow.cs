@@ -71,7 +71,7 @@ public sealed class OnboardingFlow
 		ArgumentNullException.ThrowIfNull(rows);
 		var setup = new OnboardingSetup();
 		rows(setup);
-		_entries.Add(new Entry(Key: "setup", Step: null, Setup: setup));
+		_entries.Add(new Entry(Key: SetupStep.StepKey, Step: null, Setup: setup));
 		return this;
 	}
 

@@ -29,8 +29,7 @@ public partial class OnboardingSheet : UserControl
 
         foreach (var step in vm.Steps)
         {
-            var page = vm.ContentFor(step);
-            _pages.Children.Add(page);
+            _pages.Children.Add(vm.ContentFor(step));
         }
 
         PageHost.Content = _pages;

@@ -156,12 +156,12 @@ namespace MeldeTix.UI.Controls
                     SlotsPanel.Children.Add(dash);
                 }
 
-                var slotIndex = i % SlotsPerGroup;
+                var indexInGroup = i % SlotsPerGroup;
                 var box = new TextBox { MaxLength = 1, Theme = slotTheme };
 
-                if (slotIndex == 0)
+                if (indexInGroup == 0)
                     box.Classes.Add("otp-first");
-                else if (slotIndex == SlotsPerGroup - 1)
+                else if (indexInGroup == SlotsPerGroup - 1)
                     box.Classes.Add("otp-last");
 
                 InputMask.SetAlphanumericOnly(box, true);

@@ -62,8 +62,7 @@ public partial class PreferencesControl : UserControl, IPreferenceSection
 
     public void Load()
     {
-        var prefs = PreferencesService.Preferences;
-        GroupsHost.ItemsSource = BuildGroups(prefs);
+        GroupsHost.ItemsSource = BuildGroups(PreferencesService.Preferences);
     }
 
     public void Save()

@@ -330,10 +330,10 @@ public class ResizableSplitter : TemplatedControl
         {
             get
             {
-                if (this.TryFindResource("PaddingLg", ActualThemeVariant, out var dynamicStroke) &&
-                    dynamicStroke is Thickness brushValue)
+                if (this.TryFindResource("PaddingLg", ActualThemeVariant, out var resource) &&
+                    resource is Thickness padding)
                 {
-                    return brushValue.Left;
+                    return padding.Left;
                 }
 
                 // Fallback, if the resource can't be found.

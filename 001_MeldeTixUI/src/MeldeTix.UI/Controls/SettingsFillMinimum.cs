@@ -170,12 +170,12 @@ public static class SettingsFillMinimum
         }
         var kids = grid.Children.Where(k => k.IsVisible).Select(k => (Control: k, Row: Math.Clamp(Grid.GetRow(k), 0, rows - 1), Span: Math.Max(1, Grid.GetRowSpan(k)))).ToList();
         // Children in a single row that is not of absolute height.
-        foreach (var (kid, i, span) in kids.Where(s => s.Span == 1))
+        foreach (var (kid, row, _) in kids.Where(s => s.Span == 1))
         {
-            var definition = grid.RowDefinitions.ElementAtOrDefault(i);
+            var definition = grid.RowDefinitions.ElementAtOrDefault(row);
             if (definition is null || !definition.Height.IsAbsolute)
             {
-                tracks[i] = Math.Max(tracks[i], Min(kid, ColumnWidth(grid, kid, width)));
+                tracks[row] = Math.Max(tracks[row], Min(kid, ColumnWidth(grid, kid, width)));
             }
         }
         // Row-spanning children add what their rows still lack.
@@ -207,16 +207,16 @@ public static class SettingsFillMinimum
             return width;
         }
         int first = Math.Clamp(Grid.GetColumn(kid), 0, columns - 1);
-        int last = Math.Clamp(Grid.GetColumnSpan(kid), 1, columns - first);
+        int span = Math.Clamp(Grid.GetColumnSpan(kid), 1, columns - first);
         double actual = 0;
-        for (int i = first; i < first + last; i++)
+        for (int i = first; i < first + span; i++)
         {
             actual += grid.ColumnDefinitions[i].ActualWidth;
         }
         if (actual > 0)
         {
-            return actual + grid.ColumnSpacing * (last - 1);
+            return actual + grid.ColumnSpacing * (span - 1);
         }
-        return Math.Max(0, (width - grid.ColumnSpacing * (columns - 1)) * last / columns + grid.ColumnSpacing * (last - 1));
+        return Math.Max(0, (width - grid.ColumnSpacing * (columns - 1)) * span / columns + grid.ColumnSpacing * (span - 1));
     }
 }

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using AvaloniaShape = Avalonia.Controls.Shapes.Shape;
-using AvaloniaText = Avalonia.Media.Geometry;
 
 namespace MeldeTix.UI.Controls;
 
@@ -21,7 +20,7 @@ public static class SettingsStatusMark
     {
         var path = new Avalonia.Controls.Shapes.Path
         {
-            Data = AvaloniaText.Parse(CheckGeometry),
+            Data = Geometry.Parse(CheckGeometry),
             Stretch = Stretch.Uniform,
             StrokeThickness = 2,
             StrokeLineCap = PenLineCap.Round,
@@ -41,7 +40,7 @@ public static class SettingsStatusMark
         string colour = error ? "ErrorColor" : "WarningColor";
         var bang = new Avalonia.Controls.Shapes.Path
         {
-            Data = AvaloniaText.Parse(ExclamationGeometry),
+            Data = Geometry.Parse(ExclamationGeometry),
             Stretch = Stretch.None,
             StrokeThickness = 2,
             StrokeLineCap = PenLineCap.Round,

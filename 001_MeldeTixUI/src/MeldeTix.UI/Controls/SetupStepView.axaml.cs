@@ -9,7 +9,7 @@ public partial class SetupStepView : UserControl
 
     public SetupStepView(IEnumerable<OnboardingRow> rows) : this()
     {
-        OnboardingCard? cardKey = null;
+        OnboardingCard? currentCard = null;
         StackPanel? host = null;
 
         foreach (var row in rows)
@@ -17,15 +17,15 @@ public partial class SetupStepView : UserControl
             if (row.Card is not { } card)
             {
                 // Plain row: break the run and add straight to Rows.
-                cardKey = null;
+                currentCard = null;
                 host = null;
                 Rows.Children.Add(row.CreateControl());
                 continue;
             }
 
-            if (!ReferenceEquals(card, cardKey) || host is null)
+            if (!ReferenceEquals(card, currentCard) || host is null)
             {
-                cardKey = card;
+                currentCard = card;
                 host = NewCard(card);
             }
 

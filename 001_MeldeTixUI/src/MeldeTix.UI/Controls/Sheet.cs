@@ -7,13 +7,13 @@ using System.Threading.Tasks;
 namespace MeldeTix.UI.Controls;
 
 /// <summary>
-/// Attached-property surface that <c>AppSheetHost</c>'s
-/// <c>SheetPresenter</c> reads when a Page requests a sheet. Defines
+/// Attached-property surface that <see cref="SheetOverlay"/> reads
+/// when a Page requests a sheet. Defines
 /// the contract only — layout, sizing, and window ownership live in
-/// <c>AppSheetHost</c>. Pages tag a <c>ContentControl</c> with
+/// <see cref="SheetOverlay"/>. Pages tag a <c>ContentControl</c> with
 /// <c>fp:Sheet.Size</c> and optional
-/// <c>Title</c>/<c>Subtitle</c>/<c>Icon</c>; the host renders the
-/// <c>SheetFrame</c> chrome around it.
+/// <c>Title</c>/<c>Subtitle</c>/<c>Icon</c>; the overlay draws the
+/// frame around it.
 /// </summary>
 public abstract class Sheet
 {

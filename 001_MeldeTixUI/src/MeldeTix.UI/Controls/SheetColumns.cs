@@ -196,10 +196,10 @@ public class SheetColumns : Panel
             }
 
             // Best move found so far: the first score is the panel's new height, the second breaks ties
-            // towards balance, and windex/dindex are the children involved (dindex -1 for a lone move).
+            // towards balance, and moveIndex/swapIndex are the children involved (swapIndex -1 for a lone move).
             var bestMax = colH[hi]; var bestMin = colH[lo];
             bool Better(double max, double min) => max < bestMax - 0.5 || (Math.Abs(max - bestMax) <= 0.5 && min > bestMin + 0.5);
-            int windex = -1, dindex = -1;
+            int moveIndex = -1, swapIndex = -1;
             for (var i = 0; i < n; i++)
             {
                 if (_colAssignments[i] != hi || heights[i] <= 0) continue;
@@ -211,7 +211,7 @@ public class SheetColumns : Panel
                 var loM = colCount[lo] > 0 ? colH[lo] + gap + heights[i] : heights[i];
                 var max = Math.Max(rMax, Math.Max(hiM, loM));
                 var min = Math.Min(rMin, Math.Min(hiM, loM));
-                if (Better(max, min)) { bestMax = max; bestMin = min; windex = i; dindex = -1; }
+                if (Better(max, min)) { bestMax = max; bestMin = min; moveIndex = i; swapIndex = -1; }
 
                 // Swapping it with a smaller child in the short column.
                 for (var j = 0; j < n; j++)
@@ -221,12 +221,12 @@ public class SheetColumns : Panel
                     var loM2 = colH[lo] - heights[j] + heights[i];
                     max = Math.Max(rMax, Math.Max(hiM2, loM2));
                     min = Math.Min(rMin, Math.Min(hiM2, loM2));
-                    if (Better(max, min)) { bestMax = max; bestMin = min; windex = i; dindex = j; }
+                    if (Better(max, min)) { bestMax = max; bestMin = min; moveIndex = i; swapIndex = j; }
                 }
             }
-            if (windex < 0) break;
-            _colAssignments[windex] = lo;
-            if (dindex >= 0) _colAssignments[dindex] = hi;
+            if (moveIndex < 0) break;
+            _colAssignments[moveIndex] = lo;
+            if (swapIndex >= 0) _colAssignments[swapIndex] = hi;
         }
         Recompute();
         for (var k = 0; k < _numCols; k++) _colHeights[k] = colH[k];

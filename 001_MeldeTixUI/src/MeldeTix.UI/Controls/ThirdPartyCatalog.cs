@@ -16,19 +16,19 @@ public static class ThirdPartyCatalog
 
     public static IReadOnlyList<ThirdPartyComponent> Load()
     {
-        var seen = new List<ThirdPartyComponent>();
+        var components = new List<ThirdPartyComponent>();
         try
         {
             var packages = ReadEmbeddedList() ?? ReadDepsJson() ?? ReadLoadedAssemblies();
-            seen.AddRange(Fold(packages));
+            components.AddRange(Fold(packages));
         }
         catch (Exception ex)
         {
             AppLogger.Log($"[About] third-party lijst lezen faalde: {ex.GetType().Name}: {ex.Message}");
         }
 
-        seen.AddRange(Additional);
-        return seen;
+        components.AddRange(Additional);
+        return components;
     }
 
     static readonly (string Prefix, string Name, string License, string Link)[] Families =

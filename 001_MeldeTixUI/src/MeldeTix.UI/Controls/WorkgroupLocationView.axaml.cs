@@ -315,11 +315,11 @@ public partial class WorkgroupLocationView : UserControl
         if (folder == null) return "Not a MeldeTix workgroup";
         var info = LibraryLocation.ReadWorkgroupInfo(folder);
         var items = LibraryLocation.CountItems(Path.Combine(folder, "Libraries"));
-        var asGiven = !string.Equals(Path.GetFullPath(folder).TrimEnd('\\', '/'),
+        var resolvedElsewhere = !string.Equals(Path.GetFullPath(folder).TrimEnd('\\', '/'),
             Path.GetFullPath(_joinFolder).TrimEnd('\\', '/'),
             StringComparison.OrdinalIgnoreCase);
         return $"{info?.Name ?? "Workgroup"}, {items} items"
-            + (asGiven ? $", in {folder}" : string.Empty);
+            + (resolvedElsewhere ? $", in {folder}" : string.Empty);
     }
 
     /// What the chosen folder turns out to be when creating one.
