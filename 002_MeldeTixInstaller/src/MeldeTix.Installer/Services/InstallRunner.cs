@@ -73,8 +73,7 @@ public static class InstallRunner
                         TimeSpan.FromSeconds(10), ct))
                     while (InstallService.IsRunning(existing?.InstallPath))
                     {
-                        var stopAndRetry = await askRetryWhileRunning();
-                        if (!stopAndRetry)
+                        if (!await askRetryWhileRunning())
                             return new InstallResult(InstallOutcome.Skipped, "Skipped: still running");
                     }
             }

@@ -142,7 +142,7 @@ public static class InstallService
         // A feature add-on is not an application of its own: it must not show up as one
         if (!product.IsFeatureProduct)
         {
-            // Handle project files (.meldetix) appear in Explorer with proper name/icon
+            // Handle project files (.fpproj) appear in Explorer with proper name/icon
             await FileAssociationService.RegisterAsync(installed);
 
             // Appears in "Apps & features" so the product can be uninstalled from there
@@ -165,7 +165,7 @@ public static class InstallService
 
     /// <summary>
     /// Turns the product name into a file name. Windows can only launch a binary ending
-    /// in .exe, and the .meldetix association only works when its handler has one.
+    /// in .exe, and the .fpproj association only works when its handler has one.
     /// </summary>
     private static string StableFileName(ProductInfo product, string downloadedFilePath)
     {
@@ -560,7 +560,7 @@ public static class InstallService
 
     private static void CreateWindowsShortcut(string shortcutPath, string targetPath)
     {
-        // No COM interop assembly dependency: let PowerShell script the Shell.Shortcut COM object
+        // No COM interop assembly dependency: let PowerShell script the WScript.Shell COM object
         var script =
         $@"$ws = New-Object -ComObject WScript.Shell;
 $s = $ws.CreateShortcut('{shortcutPath.Replace("'", "''")}');

@@ -195,11 +195,11 @@ namespace MeldeTix.Installer.Views.Pages
                 SetBusy(false);
             }
 
-            var accepted = _items.All(i => i.IsInstalled);
+            var succeeded = _items.All(i => i.IsInstalled);
 
             // The old install comes off after the new one is in place.
             string switchProblem = null;
-            if (accepted && _switchFrom != null && !_switchDone && !_cts.IsCancellationRequested)
+            if (succeeded && _switchFrom != null && !_switchDone && !_cts.IsCancellationRequested)
             {
                 SetBusy(true);
                 SubtitleText.Text = $"Removing {_switchFrom.ProductName}...";
@@ -223,7 +223,7 @@ namespace MeldeTix.Installer.Views.Pages
                     SetBusy(false);
                 }
 
-                accepted = _switchDone;
+                succeeded = _switchDone;
             }
 
             var failed = todo.Count(i => i.Outcome == InstallOutcome.Failed);
@@ -243,16 +243,16 @@ namespace MeldeTix.Installer.Views.Pages
             }
 
             _opening.Clear();
-            if (accepted && !_cts.IsCancellationRequested)
+            if (succeeded && !_cts.IsCancellationRequested)
                 _opening.AddRange(LaunchChecked());
 
             foreach (var item in _items)
-                item.OfferOpen(!accepted);
+                item.OfferOpen(!succeeded);
 
-            ShowState(accepted ? PageState.Done : PageState.Problem);
+            ShowState(succeeded ? PageState.Done : PageState.Problem);
 
-            Finished?.Invoke(this, accepted);
-            return accepted;
+            Finished?.Invoke(this, succeeded);
+            return succeeded;
         }
 
         /// <summary>Stops the current run. Anything still in the middle of a step says so.</summary>
