@@ -77,13 +77,13 @@ public partial class LicenseSettingsControl : UserControl
             ? lic.Name
             : lic.Name + " · " + lic.CompanyName;
         string? email = string.IsNullOrWhiteSpace(lic.Email) ? null : lic.Email;
-        bool numberHeroes = string.IsNullOrWhiteSpace(who);
-        HolderTitle.Text = numberHeroes ? maskedCode : who;
+        bool codeAsTitle = string.IsNullOrWhiteSpace(who);
+        HolderTitle.Text = codeAsTitle ? maskedCode : who;
         HolderDetail.Text = email ?? "";
         HolderDetail.IsVisible = email != null;
         HolderDot.IsVisible = email != null;
         CodeBadge.Text = maskedCode;
-        CodeBadge.IsVisible = !numberHeroes;
+        CodeBadge.IsVisible = !codeAsTitle;
 
         ApplyChannel();
 
