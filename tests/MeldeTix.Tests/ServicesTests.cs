@@ -270,6 +270,8 @@ public class ServicesTests
         Assert.Equal(("anna", "geheim"), (user, password));
         var file = Path.Combine(AppPaths.AccountFolder, "Credentials.dat");
         Assert.DoesNotContain("geheim", File.ReadAllText(file));
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(file));
 
         store.Remove(service);
         Assert.False(store.TryGet(service, out _, out _));

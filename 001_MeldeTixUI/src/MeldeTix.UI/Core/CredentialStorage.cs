@@ -8,7 +8,8 @@ namespace MeldeTix.UI.Core;
 /// Machine-side credential store. One file, services keyed by name.
 /// On Windows the file is encrypted with Windows DPAPI — only this Windows
 /// account can decrypt it. On macOS and Linux there is no DPAPI, so the
-/// same envelope is AES-256 with a per-machine key.
+/// same envelope is AES-256 with a per-machine key, in a file that only
+/// this account may read.
 /// </summary>
 public sealed class CredentialStorage
 {
@@ -161,7 +162,10 @@ public sealed class CredentialStorage
         var blob = new byte[1 + cipher.Length];
         blob[0] = version;
         Buffer.BlockCopy(cipher, 0, blob, 1, cipher.Length);
-        File.WriteAllBytes(_filePath, blob);
+        // Its key comes from public machine values, so only this account may read the file, as with DPAPI.
+        using var file = new FileStream(_filePath, FileMode.Create, FileAccess.Write);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(file.SafeFileHandle, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        file.Write(blob);
     }
 
     private static Dictionary<string, CredentialEntry> Empty()
